@@ -1,0 +1,14 @@
+/*
+ * Four limb identifiers, one for each arm and leg, valued 0 to 3.
+ */
+namespace TimelineClones
+{
+    /// <summary>Which clone bone a wound landed on.</summary>
+    public enum BonePart
+    {
+        LeftArm,
+        RightArm,
+        LeftLeg,
+        RightLeg
+    }
+}
