@@ -17,6 +17,7 @@ using Timeline.WorldRecording.Properties;
 using Timeline.WorldRecording.Recorders;
 using Timeline.WorldRecording.Utils;
 using Wiggles;
+using Patches = Wiggles.Patches;
 using UnityEngine;
 
 namespace TimelineClones

@@ -10,6 +10,7 @@ using Timeline.WorldRecording.Recorders;
 using Timeline.WorldRecording.Utils;
 using Wiggles;
 using UnityEngine;
+using Avatar = Il2CppSLZ.VRMK.Avatar;
 
 namespace TimelineClones
 {

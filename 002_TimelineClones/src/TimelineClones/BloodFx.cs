@@ -1,3 +1,4 @@
+using BoneLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;
 using UnityEngine;

@@ -10,6 +10,8 @@ using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(Wiggles.IxvaVel), Wiggles.IxvaVel.Title, Wiggles.IxvaVel.Version, null)]
+
 namespace Wiggles;
 
 /// <summary>
