@@ -64,6 +64,9 @@ namespace Timeline.WorldRecording.Recorders
         /// <summary>The events of this recorder in (from, to]; none by default.</summary>
         protected virtual void RunEvents(float from, float to) { }
 
+        /// <summary>Called after every recorder of the take has played the frame.</summary>
+        internal virtual void LatePlayback() { }
+
         /// <summary>Destroys what the recorder made for playback when the replay is stopped.</summary>
         internal virtual void ReleasePlayback() { }
 

@@ -51,6 +51,8 @@ namespace Timeline.WorldRecording.Recorders
         private Transform _positionalAnchor;
         private SerializableTransform _anchorPoseWhenSet;
         private ushort _playingAnchorId = NoAnchor;
+        private (int a, int b, float f) _rootFrame;
+        private bool _rootPending;
 
         public override byte SerializeableID => Id;
         public override string GetName() => "Player Rig";
@@ -221,6 +223,27 @@ namespace Timeline.WorldRecording.Recorders
                 else SetPositionalAnchor(null);
             }
 
+            _rootFrame = (a, b, f);
+            _rootPending = true;
+            PlaceRoot();
+
+            int n = _bonePaths.Count;
+            for (int i = 0; i < n && i < _cloneBones.Length; i++)
+            {
+                Transform bone = _cloneBones[i];
+                if (bone == null) continue;
+                SerializableTransform.Lerp(_locals[a * n + i], _locals[b * n + i], f).ApplyLocal(bone);
+            }
+
+            AnchorHeldEntities(time);
+            UpdateVoiceSource();
+        }
+
+        // Where the clone stands: in the world, or in the space of the entity or object it is anchored to.
+        private void PlaceRoot()
+        {
+            var (a, b, f) = _rootFrame;
+            ushort anchorId = _anchorIds[a];
             Transform root = currentPlaybackAvatar.transform;
             SerializableTransform world = SerializableTransform.Lerp(_roots[a], _roots[b], f);
             if (_positionalAnchor != null && anchorId != NoAnchor)
@@ -238,17 +261,14 @@ namespace Timeline.WorldRecording.Recorders
                     turn * world.rotation);
             }
             else world.ApplyWorld(root);
+        }
 
-            int n = _bonePaths.Count;
-            for (int i = 0; i < n && i < _cloneBones.Length; i++)
-            {
-                Transform bone = _cloneBones[i];
-                if (bone == null) continue;
-                SerializableTransform.Lerp(_locals[a * n + i], _locals[b * n + i], f).ApplyLocal(bone);
-            }
-
-            AnchorHeldEntities(time);
-            UpdateVoiceSource();
+        /// <summary>After every recorder has played the frame: an anchored clone is placed again on where its anchor went.</summary>
+        internal override void LatePlayback()
+        {
+            if (!_rootPending) return;
+            _rootPending = false;
+            if (_positionalAnchor != null && currentPlaybackAvatar != null && _times.Count > 0) PlaceRoot();
         }
 
         // Items this rig held follow the clone's hand that held them then.

@@ -418,6 +418,11 @@ namespace Timeline.WorldRecording
                 Safe(rec, () => rec.Playback(to));
                 Safe(rec, () => rec.CheckAndRunEvents(from, to));
             }
+            for (int i = 0; i < list.Count; i++)
+            {
+                ObjectRecorder rec = list[i];
+                if (rec.playbackStarted) Safe(rec, rec.LatePlayback);
+            }
         }
 
         // The end of the take: every recorder completes, and the take starts over from 0.

@@ -4,7 +4,13 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Collections.Generic;
+using System.Linq;
+using BoneLib.StandIn;
 using Game;
+using Timeline.WorldRecording;
+using TimelineClones;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -33,6 +39,57 @@ public static class TestGame
 
     public static string Folder { get; private set; }
 
+    /// <summary>A fresh level in the shared launch, with no take and the settings as the tests expect them.</summary>
+    public static Launcher Level()
+    {
+        var game = Shared;
+        if (WorldPlayer.recording || WorldPlayer.playing) Press("Timeline", "Stop");
+        game.LoadLevel();
+        game.Frame();
+        return game;
+    }
+
+    /// <summary>Presses a BoneMenu item as the player does.</summary>
+    public static void Press(string page, string item) => Menu.Find(page, item).Press();
+
+    /// <summary>Sets a Timeline Clones setting through its menu item; disposing sets it back.</summary>
+    public static IDisposable Setting(string page, string item, object value)
+    {
+        var path = "Timeline Colliders/Timeline Clones" + (page.Length > 0 ? "/" + page : "");
+        var element = Menu.Find(path, item);
+        var old = element.Value;
+        element.SetValue(value);
+        return new Undo(() => element.SetValue(old));
+    }
+
+    /// <summary>Records a take of the given length through the Timeline menu, calling act each frame with the
+    /// playhead (the player walks forward 1 m/s unless act moves the rig), then plays it until the clone has a
+    /// body, and returns that body.</summary>
+    internal static CloneBody RecordAndPlay(float seconds, Action<float> act = null)
+    {
+        var game = Shared;
+        Press("Timeline", "Record");
+        var rig = game.Rig.transform;
+        while (WorldPlayer.playHead < seconds)
+        {
+            if (act != null) act(WorldPlayer.playHead);
+            else rig.position += Vector3.forward * Launcher.FrameSeconds;
+            game.Frame();
+        }
+        Press("Timeline", "Stop");
+        rig.position = new Vector3(0f, 0f, -3f);
+        Press("Timeline", "Play");
+        for (int i = 0; i < 60 && Bodies().Count == 0; i++) game.Frame();
+        return Bodies().Single();
+    }
+
+    internal static List<CloneBody> Bodies()
+    {
+        var list = new List<CloneBody>();
+        ClonesMod.CollectBodies(list);
+        return list;
+    }
+
     /// <summary>All that the shared launch has logged so far.</summary>
     public static string Log { get { lock (_log) return _log.ToString(); } }
 
@@ -57,6 +114,13 @@ public static class TestGame
         p.WaitForExit();
         Assert.True(p.ExitCode == 0, $"launcher exited with {p.ExitCode}: {err.Result}\n{output}");
         return output;
+    }
+
+    private sealed class Undo : IDisposable
+    {
+        private readonly Action _undo;
+        public Undo(Action undo) { _undo = undo; }
+        public void Dispose() => _undo();
     }
 
     private sealed class Tee : TextWriter
