@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine: Rigidbody keeping its state (no simulation). Forces and torques change velocity and
 // angular velocity by their ForceMode with the body's mass and an inertia from its colliders; position and rotation
-// move the transform; the body sleeps once it has been still for a while.
+// move the transform (not the dynamic bodies below it); the body sleeps once it has been still for a while.
 using System;
 
 namespace UnityEngine
@@ -75,17 +75,32 @@ namespace UnityEngine
             set { m_AngularVelocity = Vector3.ClampMagnitude(value, MaxAngularVelocity); WakeUp(); }
         }
 
-        /// <summary>The body's position: its transform's.</summary>
+        /// <summary>The body's position: its transform's. Dynamic bodies below it keep theirs (each has its own pose).</summary>
         public Vector3 position
         {
             get => transform.position;
-            set { transform.position = value; WakeUp(); }
+            set { var below = DynamicBelow(); transform.position = value; Restore(below); WakeUp(); }
         }
 
         public Quaternion rotation
         {
             get => transform.rotation;
-            set { transform.rotation = value; WakeUp(); }
+            set { var below = DynamicBelow(); transform.rotation = value; Restore(below); WakeUp(); }
+        }
+
+        /// <summary>The world poses of the non-kinematic bodies in this body's hierarchy, less this one.</summary>
+        private (Transform t, Vector3 p, Quaternion r)[] DynamicBelow()
+        {
+            var list = new System.Collections.Generic.List<(Transform, Vector3, Quaternion)>();
+            if (m_GameObject != null)
+                foreach (Rigidbody rb in m_GameObject.GetComponentsInChildren<Rigidbody>(true))
+                    if (rb != this && !rb.isKinematic) list.Add((rb.transform, rb.transform.position, rb.transform.rotation));
+            return list.ToArray();
+        }
+
+        private static void Restore((Transform t, Vector3 p, Quaternion r)[] poses)
+        {
+            foreach (var (t, p, r) in poses) t.SetPositionAndRotation(p, r);
         }
 
         public void MovePosition(Vector3 position) => this.position = position;
