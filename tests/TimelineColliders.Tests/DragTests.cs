@@ -77,7 +77,7 @@ public class DragTests
     }
 
     [Fact]
-    public void FloorGuardLiftsASunkPelvisAndTearsALimbPulledPastWeightTimesTearStrength()
+    public void FloorGuardLiftsASunkPelvisAndTearsALimbPulledPastWeightTimesTearStrength_ThePieceIsGrabbedFirst()
     {
         var game = Ready();
         var body = ShotClone(game);
@@ -109,7 +109,20 @@ public class DragTests
             Assert.Null(live.Rb[LowerArm]);
             var joint = hand.rb.GetComponent<ConfigurableJoint>();
             Assert.NotNull(joint.connectedBody);
-            Assert.DoesNotContain(joint.connectedBody, live.Rb);   // the hand now holds the torn-off piece
+            var piece = joint.connectedBody;
+            Assert.DoesNotContain(piece, live.Rb);   // the hand now holds the torn-off piece
+
+            // Let go, then grip beside the elbow, nearer the clone's upper arm than the piece: the piece comes first.
+            Grip(game, hand, hand.palmPositionTransform.position, 0f);
+            game.Frame();
+            Assert.Null(hand.rb.GetComponent<ConfigurableJoint>());
+            Vector3 palm = live.T[UpperArm].position + new Vector3(-0.37f, 0f, 0f);
+            var pieceCol = piece.GetComponentsInChildren<Collider>().First(c => c.attachedRigidbody == piece);
+            var armCol = body.Boxes.First(b => b.Bone == live.T[UpperArm]).Col;
+            Assert.InRange(Vector3.Distance(armCol.ClosestPoint(palm), palm), 0f, Vector3.Distance(pieceCol.ClosestPoint(palm), palm));
+            Assert.True(Vector3.Distance(pieceCol.ClosestPoint(palm), palm) < 0.18f);
+            Grip(game, hand, palm);
+            Assert.Same(piece, hand.rb.GetComponent<ConfigurableJoint>().connectedBody);
         }
         finally { XRInput.Set(XRNode.LeftHand, "Grip", null); }
     }
