@@ -265,6 +265,12 @@ namespace Il2CppSLZ.Marrow
             }
         }
 
+        /// <summary>The blade meets something: each stab point sticks into it (the engine calls this).</summary>
+        private void OnCollisionEnter(Collision collision)
+        {
+            foreach (StabPoint point in stabPoints) point.SpawnStab(collision);
+        }
+
         private Il2CppReferenceArray<StabPoint> _points;
         private int _pointsOf;
 
