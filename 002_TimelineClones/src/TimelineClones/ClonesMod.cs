@@ -598,6 +598,7 @@ namespace TimelineClones
             if (gun == null || gun.firePointTransform == null) return;
             try
             {
+                CloneAttack.CloneFired(gun);
                 var origin = gun.firePointTransform.position;
                 var dir = gun.firePointTransform.forward;
                 // Holds up to 16 hits, and RaycastNonAlloc fills at most that many per shot.
