@@ -26,12 +26,9 @@ public class ShootingTests
         var barrel = go.AddComponent<BoxCollider>();
         barrel.center = new Vector3(0f, 0f, 0.15f);
         barrel.size = new Vector3(0.04f, 0.04f, 0.2f);
-        Aim(gun, from, target);
+        go.transform.SetPositionAndRotation(from, Quaternion.LookRotation(target - from));
         return gun;
     }
-
-    private static void Aim(Gun gun, Vector3 from, Vector3 target) =>
-        gun.transform.SetPositionAndRotation(from, Quaternion.LookRotation(target - from));
 
     /// <summary>The clone's hitbox on the bone of that zone.</summary>
     private static CloneHitbox Box(CloneBody body, string zone) => body.Boxes.First(b => b.Bone == zone switch
@@ -99,24 +96,18 @@ public class ShootingTests
     [Fact]
     public void TheNearestSolidThingDecidesTheShot()
     {
-        var game = TestGame.Level();
+        TestGame.Level();
         using var gore = TestGame.Setting("Gore", "Gore", false);
         var body = TestGame.RecordAndPlay(1f, _ => { });
-        Vector3 head = Box(body, "head").transform.position;
-        // A wall behind the clone: the clone is nearer, and the gun's own barrel (in front of its fire point) is skipped.
-        var wall = new GameObject("Wall") { transform = { position = head - Vector3.forward * 0.6f } };
+        var head = Box(body, "head");
+        var wall = new GameObject("Wall") { transform = { position = head.transform.position + Vector3.forward * 0.6f } };
         wall.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 0.1f);
-        ShootAt(Box(body, "head"));
-        Assert.True(body.Dead, "the clone before the wall takes the shot");
-
-        game = TestGame.Level();
-        body = TestGame.RecordAndPlay(1f, _ => { });
-        head = Box(body, "head").transform.position;
-        wall = new GameObject("Wall") { transform = { position = head + Vector3.forward * 0.6f } };
-        wall.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 0.1f);
-        ShootAt(Box(body, "head"));
-        Assert.False(body.Dead);
+        ShootAt(head);
         Assert.Equal(100f, body.Hp);
+        // Behind the clone the wall is farther than the head; the gun's own barrel (before its fire point) never counts.
+        wall.transform.position = head.transform.position - Vector3.forward * 0.6f;
+        ShootAt(head);
+        Assert.True(body.Dead, "the clone before the wall takes the shot");
     }
 
     [Fact]
@@ -220,8 +211,8 @@ public class ShootingTests
     }
 
     /// <summary>Records a take in which the player holds a gun in the right hand, aimed where the player will stand
-    /// while it plays (z = -3), and fires it at 1.5 s; plays it and returns the gun, put away and let go.</summary>
-    private static Gun RecordAShot()
+    /// while it plays (z = -3), and fires it at 1.5 s; plays it, then puts the gun away and lets go.</summary>
+    private static void RecordAShot()
     {
         var hand = TestGame.Shared.Rig.physicsRig.rightHand;
         var gun = MakeGun(new Vector3(0.9f, 1.45f, 0.3f), new Vector3(0f, 1.3f, -3f));
@@ -236,7 +227,6 @@ public class ShootingTests
         Assert.True(WorldPlayer.playHead < 1.4f, "the clone has its body before its shot");
         hand.m_CurrentAttachedGO = null;
         gun.gameObject.SetActive(false);
-        return gun;
     }
 
     [Theory]
@@ -247,7 +237,6 @@ public class ShootingTests
     public void AClonesReplayedShotHurtsThePlayerUnlessCovered(string cover, float health)
     {
         var game = TestGame.Level();
-        using var gore = TestGame.Setting("Gore", "Gore", false);
         using var shoot = TestGame.Setting("Clones Fight Back", "Clones Shoot You", cover != "setting off");
         RecordAShot();
         if (cover is "wall" or "light box")
@@ -267,7 +256,7 @@ public class ShootingTests
     public void TheShotOfAGunInThePlayersHandPassesThroughThePlayer()
     {
         var game = TestGame.Level();
-        var body = TestGame.RecordAndPlay(1f, _ => { });
+        TestGame.RecordAndPlay(1f, _ => { });
         var hand = game.Rig.physicsRig.rightHand;
         var chest = game.Rig.avatar.animator.GetBoneTransform(HumanBodyBones.Chest).position;
         var gun = MakeGun(chest + new Vector3(0f, 0f, 1f), chest);
