@@ -101,6 +101,7 @@ internal static class CrashGuard
         // A known module or hook gets turned off alone and does not add to the crash count; only
         // crashes that name no part lead toward safe mode.
         var blame = Blame(doneStage);
+        var turnedOn = false;
         if (blame != null)
         {
             _off.Add(blame);
@@ -117,6 +118,7 @@ internal static class CrashGuard
             if (Crashes.Value >= 2 && !SafeMode.Value)
             {
                 SafeMode.Value = true;
+                turnedOn = true;
                 Diagnostics.Report("Safe Mode", "The game crashed while loading twice in a row, so Timeline Colliders started in SAFE MODE (all features off). "
                     + "Turn it off in BoneMenu > Timeline Colliders when you've fixed the cause (old/duplicate mods, BoneLib version).");
             }
@@ -126,7 +128,7 @@ internal static class CrashGuard
 
         // Reports safe mode that is still on from an earlier launch, without repeating the report
         // just made when it turned on this time.
-        if (SafeMode.Value && blame == null && Crashes.Value < 2)
+        if (SafeMode.Value && blame == null && !turnedOn)
             Diagnostics.Report("Safe Mode", "Safe Mode is ON: all Timeline Colliders features are off. Turn it off in BoneMenu > Timeline Colliders.");
         if (_off.Count > 0)
             IxvaVel.Log.Warning("Turned off after a crash: " + string.Join(", ", _off.Select(Friendly)));
