@@ -490,6 +490,7 @@ namespace TimelineClones
                     TimelineClones.RagdollDrag.Update(_live);
                     CloneFists.Update(_live);
                     CloneMelee.Update(_live);
+                    CloneBreak.HandTick(_live);
                     CloneBody.UpdateStabs();
                     RagdollTimeline.Tick();
                     BloodTimeline.Tick();
