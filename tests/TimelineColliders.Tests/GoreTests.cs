@@ -13,13 +13,13 @@ public class GoreTests
     private const string Gore = "Gore";
 
     [Fact]
-    public void LimbShotsBlowALegOffIntoAPieceThatLastsAndKill()
+    public void ShotsBlowALegOffIntoATimedPieceAndBringTheCloneDown()
     {
         var game = TestGame.Level();
         using var a = TestGame.Setting(Gore, "Shots To Blow Limb Off", 2f);
         using var b = TestGame.Setting(Gore, "Pieces Last (seconds)", 5f);
         using var c = TestGame.Setting(Gore, "Gore Volume", 0.5f);
-        using var d = TestGame.Setting("Shot Reactions", "Injuries", false);
+        using var d = TestGame.Setting("Shot Reactions", "Shots To Injure", 10f);
         var body = TestGame.RecordAndPlay(8f);
         game.Run(0.5f);
         var leg = body.Anim.GetBoneTransform(HumanBodyBones.LeftUpperLeg);
@@ -41,12 +41,13 @@ public class GoreTests
         Assert.Contains(skin.bones, t => t.name == "LeftFoot" && t.IsChildOf(gib.transform));
         var stumps = Named("IxvaVel_Gore").ToList();
         Assert.Equal(2, stumps.Count);   // on the body and on the piece
+        Assert.All(stumps, s => Assert.NotEmpty(s.GetComponent<MeshFilter>().sharedMesh.triangles));
         Assert.All(stumps, s => Assert.NotNull(s.GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_BaseMap")));
         Assert.Contains(AudioShots.All, s => s.Clip.name.StartsWith("IxvaVel_Gore_limb") && s.VolumeScale == 0.5f);
         Assert.DoesNotContain(box, body.Boxes);
         Assert.DoesNotContain(shin, body.Boxes);
         Assert.False(shin.gameObject.activeSelf);
-        Assert.True(body.Dead, "a leg off brings the clone down");
+        Assert.True(body.Dead && CloneWrithe.Is(body), "a leg off brings the clone down writhing");
 
         game.Run(5.5f);
         Assert.Empty(Named("IxvaVel_Gib"));
