@@ -47,10 +47,79 @@ public class RecordedTakeTests
                 groan = WorldPlayer.playHead;
             drops = Drops();
         }
-        Console.WriteLine($"shot {shotAt} blood {blood} cut {cut} groan {groan}");
         Assert.InRange(blood, shotAt - 0.02f, shotAt + 0.05f);
         Assert.InRange(cut, shotAt - 0.02f, shotAt + 0.05f);
         Assert.InRange(groan, shotAt - 0.02f, shotAt + 0.05f);
+    }
+
+    [Fact]
+    public void ACarWithoutAnEntityDrivenWhileRecordingPlaysBack()
+    {
+        var game = TestGame.Level();
+        var (car, wheel, seat) = Car("Test Car");
+        var start = car.transform.position;
+        game.Rig.activeSeat = seat;
+        TestGame.RecordAndPlay(2f, t =>
+        {
+            car.transform.position = start + new Vector3(2f * t, 0f, 0f);
+            game.Rig.activeSeat = t < 1.9f ? seat : null;
+        });
+        Assert.Contains(WorldPlayer.Instance.Take, r => r is CarRecorder);
+
+        RunTo(game, 1f);
+        Assert.True(Mathf.Abs(car.transform.position.x - (start.x + 2f * WorldPlayer.playHead)) < 0.1f);
+        Assert.True(car.GetComponent<Rigidbody>().isKinematic && wheel.GetComponent<Rigidbody>().isKinematic);
+        TestGame.Press("Timeline", "Stop");
+        Assert.False(car.GetComponent<Rigidbody>().isKinematic || wheel.GetComponent<Rigidbody>().isKinematic);
+        Assert.True((car.transform.position - start).magnitude < 0.1f, "the car goes back to where the take began");
+    }
+
+    [Fact]
+    public void ACarMissingFromTheLevelIsLoadedFromItsCrate()
+    {
+        var game = TestGame.Level();
+        const string barcode = "Test.Cars.Spawnable.Buggy";
+        var (car, _, seat) = Car("Buggy");
+        car.AddComponent<Il2CppSLZ.Marrow.Pool.Poolee>().SpawnableCrate = Il2CppSLZ.StandIn.Warehouse.AddSpawnable(barcode, null);
+        var start = car.transform.position;
+        game.Rig.activeSeat = seat;
+        TestGame.RecordAndPlay(2f, t =>
+        {
+            car.transform.position = start + new Vector3(0f, 0f, 2f * t);
+            game.Rig.activeSeat = t < 1.9f ? seat : null;
+        });
+        TestGame.Press("Timeline", "Save");
+
+        game = TestGame.Level();
+        var prefab = Car("Buggy Prefab").car;
+        prefab.transform.position = new Vector3(0f, -50f, 0f);
+        Il2CppSLZ.StandIn.Warehouse.AddSpawnable(barcode, prefab);
+        TestGame.Press("Timeline", "Load");
+        TestGame.Press("Timeline", "Play");
+        RunTo(game, 1f);
+        var copy = Object.FindObjectsOfType<Rigidbody>().Select(r => r.gameObject)
+            .Single(g => g.name.StartsWith("Buggy Prefab") && g != prefab);
+        Assert.True(Mathf.Abs(copy.transform.position.z - (start.z + 2f * WorldPlayer.playHead)) < 0.1f);
+        Assert.True(copy.GetComponent<Rigidbody>().isKinematic && copy.transform.Find("Wheel").GetComponent<Rigidbody>().isKinematic);
+        TestGame.Press("Timeline", "Stop");
+        game.Frame();
+        Assert.True(copy == null, "the copy goes when the replay stops");
+    }
+
+    private static (GameObject car, GameObject wheel, Il2CppSLZ.Marrow.Seat seat) Car(string name)
+    {
+        var car = new GameObject(name);
+        car.transform.position = new Vector3(4f, 0.5f, 6f);
+        car.AddComponent<Rigidbody>().mass = 300f;
+        car.AddComponent<BoxCollider>().size = new Vector3(1.5f, 1f, 3f);
+        var wheel = new GameObject("Wheel");
+        wheel.transform.SetParent(car.transform, false);
+        wheel.transform.localPosition = new Vector3(0.8f, -0.3f, 1f);
+        wheel.AddComponent<Rigidbody>().mass = 20f;
+        wheel.AddComponent<FixedJoint>().connectedBody = car.GetComponent<Rigidbody>();
+        var seat = new GameObject("Seat");
+        seat.transform.SetParent(car.transform, false);
+        return (car, wheel, seat.AddComponent<Il2CppSLZ.Marrow.Seat>());
     }
 
     private static void RunTo(Launcher game, float head)
