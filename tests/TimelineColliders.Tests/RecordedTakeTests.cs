@@ -106,6 +106,147 @@ public class RecordedTakeTests
         Assert.True(copy == null, "the copy goes when the replay stops");
     }
 
+    [Fact]
+    public void ReplayedVoiceAndTrackRideOutSmallDriftsAndJumpBackFromLargeOnes()
+    {
+        var game = TestGame.Level();
+        Hooked(game);
+        var track = new GameObject("Test Track").AddComponent<AudioSource>();
+        track.clip = AudioClip.Create("Test Track", 8000 * 20, 1, 8000, false);
+        WorldPlayer.Instance.referenceTrack = track;
+        try
+        {
+            var voice = TestGame.RecordAndPlay(4f, _ => { }).HeadBone.GetComponent<AudioSource>();
+            RunTo(game, 1f);
+            voice.time = track.time = WorldPlayer.playHead + 0.2f;
+            game.Frame();
+            Assert.InRange(voice.time - WorldPlayer.playHead, 0.18f, 0.22f);
+            Assert.InRange(track.time - WorldPlayer.playHead, 0.18f, 0.22f);
+            Assert.Equal(0.97f, voice.pitch, 3);
+
+            voice.time = track.time = WorldPlayer.playHead + 0.5f;
+            game.Frame();
+            Assert.InRange(voice.time - WorldPlayer.playHead, -0.02f, 0.02f);
+            Assert.InRange(track.time - WorldPlayer.playHead, -0.02f, 0.02f);
+            Assert.Equal(1f, voice.pitch, 3);
+        }
+        finally { WorldPlayer.Instance.referenceTrack = null; }
+    }
+
+    [Fact]
+    public void TheVoiceIsNudgedFromSixHundredthsOfDriftAndLetGoUnderTwoHundredths()
+    {
+        var game = TestGame.Level();
+        Hooked(game);
+        var voice = TestGame.RecordAndPlay(4f, _ => { }).HeadBone.GetComponent<AudioSource>();
+        RunTo(game, 0.5f);
+        foreach (var (drift, pitch) in new[] { (-0.05f, 1f), (-0.07f, 1.03f), (-0.03f, 1.03f), (-0.01f, 1f), (0.1f, 0.97f) })
+        {
+            voice.time = WorldPlayer.playHead + drift;
+            game.Frame();
+            Assert.True(Mathf.Abs(voice.pitch - pitch) < 0.001f, $"drift {drift}: pitch {voice.pitch}, expected {pitch}");
+        }
+    }
+
+    [Fact]
+    public void BloodHitsMergeOnlyWhenCloseInTimeAndPlace()
+    {
+        var game = TestGame.Level();
+        var p = new Vector3(0f, 1.2f, 3f);
+        TestGame.Press("Timeline", "Record");
+        RunTo(game, 0.5f);
+        Bleed(p);
+        game.Frame(); game.Frame();
+        Bleed(p + new Vector3(0.02f, 0f, 0f));      // 0.03 s and 2 cm on: merged into the first
+        RunTo(game, 0.7f);
+        Bleed(p);                                   // 0.2 s on: a hit of its own
+        game.Frame(); game.Frame();
+        Bleed(p + new Vector3(0.1f, 0f, 0f));       // 0.03 s but 10 cm on: a hit of its own
+        RunTo(game, 1f);
+        TestGame.Press("Timeline", "Stop");
+        game.Run(1.5f);
+
+        TestGame.Press("Timeline", "Play");
+        var bursts = new List<int>();
+        int drops = Drops();
+        while (WorldPlayer.playHead < 0.95f)
+        {
+            game.Frame();
+            if (Drops() > drops) bursts.Add(Drops() - drops);
+            drops = Drops();
+        }
+        Assert.Equal(new[] { 33, 22, 22 }, bursts);  // 22 drops per unit: 1 + 1/2, then 1 and 1
+    }
+
+    [Fact]
+    public void ASeekFiresNoBloodOrGroanItPasses()
+    {
+        var game = TestGame.Level();
+        var p = new Vector3(0f, 1.5f, 3f);
+        var head = new GameObject("Groaning Head") { transform = { position = p } }.transform;
+        TestGame.Press("Timeline", "Record");
+        RunTo(game, 1f);
+        Bleed(p);
+        GoreAudio.Groan(head, 1.1f);
+        RunTo(game, 3f);
+        TestGame.Press("Timeline", "Stop");
+        game.Run(2f);
+
+        TestGame.Press("Timeline", "Play");
+        game.Frame();
+        int drops = Drops();
+        WorldPlayer.Instance.Seek(2f);
+        RunTo(game, 2.5f);
+        Assert.Equal(drops, Drops());
+        Assert.False(Groaning());
+
+        WorldPlayer.Instance.Seek(0.5f);
+        RunTo(game, 1.2f);
+        Assert.True(Drops() > drops, "played through again, the hit bleeds");
+        Assert.True(Groaning(), "played through again, the groan sounds");
+    }
+
+    [Fact]
+    public void HidingTheGoreRecorderOrGoingBackBeforeItsCutPutsTheHeadBack()
+    {
+        var game = TestGame.Level();
+        ushort clone = TestGame.RecordAndPlay(2.5f, _ => { }).RecorderId;
+        TestGame.Press("Timeline", "Record");
+        RunTo(game, 0.8f);
+        Shoot(ClonesMod.BodyOf(clone).HeadBone.position);
+        RunTo(game, 1.5f);
+        TestGame.Press("Timeline", "Stop");
+        TestGame.Press("Timeline", "Play");
+        RunTo(game, 1.2f);
+        var body = ClonesMod.BodyOf(clone);
+        var gore = WorldPlayer.Instance.Take.OfType<GoreRecorder>().Single();
+        Assert.True(CloneGore.IsCut(body, CloneGore.Head));
+
+        gore.OnHide(true);
+        Assert.False(CloneGore.IsCut(body, CloneGore.Head));
+        game.Frame();
+        Assert.False(CloneGore.IsCut(body, CloneGore.Head), "a hidden recorder cuts nothing");
+        gore.OnHide(false);
+        game.Frame();
+        Assert.True(CloneGore.IsCut(body, CloneGore.Head));
+
+        WorldPlayer.Instance.Seek(0.3f);
+        game.Frame();
+        Assert.False(CloneGore.IsCut(body, CloneGore.Head));
+    }
+
+    private static void Bleed(Vector3 at) => BloodFx.Hit(at, Vector3.forward, -Vector3.forward, 1f);
+
+    private static bool Groaning() =>
+        Object.FindObjectsOfType<AudioSource>().Any(s => s.name == "IxvaVel_Groan" && s.transform.parent == null && s.isPlaying);
+
+    /// <summary>Runs the game until the mod's deferred hooks are all in.</summary>
+    private static void Hooked(Launcher game)
+    {
+        for (int i = 0; i < 60 * 60 && Wiggles.Patches.Pending; i++) game.Frame();
+        Assert.False(Wiggles.Patches.Pending);
+    }
+
     private static (GameObject car, GameObject wheel, Il2CppSLZ.Marrow.Seat seat) Car(string name)
     {
         var car = new GameObject(name);
