@@ -32,8 +32,9 @@ public class RecordedTakeTests
 
         game = TestGame.Level();
         TestGame.Press("Timeline", "Load");
-        Assert.Equal(new[] { "Clone Blood", "Clone Gore", "Clone Voices" },
-            WorldPlayer.Instance.Take.Select(r => r.GetName()).Where(n => n.StartsWith("Clone")).OrderBy(n => n));
+        // The shot's drag (the clone went down), blood, cut and groan, read back under their registry ids.
+        Assert.Equal(new byte[] { 234, 238, 242, 243 },
+            WorldPlayer.Instance.Take.Select(r => r.SerializeableID).Where(id => id > 200).OrderBy(id => id));
         TestGame.Press("Timeline", "Play");
         float blood = -1f, cut = -1f, groan = -1f;
         int drops = Drops();
