@@ -1,5 +1,6 @@
 // Stand-in for Timeline: the world player: records a take (the player's rig, held entities, guns' shots, spawns and
-// whatever recorders other mods add), plays it back in a loop on game time, seeks, and saves and loads takes.
+// whatever recorders other mods add), also over a playing take that plays along, plays it back in a loop on game time,
+// seeks, and saves and loads takes.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -97,8 +98,16 @@ namespace Timeline.WorldRecording
             if (recording)
             {
                 if (step <= 0f) return;
+                float was = playHead;
                 playHead += step;
                 CaptureFrame();
+                // Recording over a take: its recorders play along (holding at their ends, no loop); what they spawn
+                // is theirs, not a spawn of the new recording.
+                if (playing)
+                {
+                    PlayFrame(was, playHead);
+                    KnowPoolees();
+                }
                 return;
             }
 
@@ -120,16 +129,28 @@ namespace Timeline.WorldRecording
 
         // ---- the user's commands ------------------------------------------------------------------------------
 
-        /// <summary>Starts a new take from 0 with the player's rig (stops whatever ran).</summary>
+        /// <summary>
+        /// Starts a new take from 0 with the player's rig (stops whatever ran). Pressed while a take plays, it records
+        /// over that take instead: the take plays from 0 along with the recording, and the new recorders join it.
+        /// </summary>
         public void Record()
         {
-            Stop();
-            _take.Clear();
-            _failed.Clear();
+            bool over = playing && !recording;
+            if (over)
+            {
+                Loop();
+                _failed.Clear();
+            }
+            else
+            {
+                Stop();
+                _take.Clear();
+                _failed.Clear();
+                _nextId = 1;
+                _properties.length = 0f;
+                _properties.recorderCount = 0;
+            }
             _heldLastFrame.Clear();
-            _nextId = 1;
-            _properties.length = 0f;
-            _properties.recorderCount = 0;
             playHead = 0f;
             paused = false;
             recording = true;
@@ -147,7 +168,7 @@ namespace Timeline.WorldRecording
             else Log.Warning("Recording without a player rig");
 
             _knownPoolees.Clear();
-            foreach (Poolee poolee in Object.FindObjectsOfType<Poolee>()) _knownPoolees.Add(poolee.GetInstanceID());
+            KnowPoolees();
             Hook();
             CaptureFrame();
             Log.Msg("Recording");
@@ -301,7 +322,7 @@ namespace Timeline.WorldRecording
         {
             recording = false;
             Unhook();
-            _properties.length = playHead;
+            _properties.length = playing ? Mathf.Max(_properties.length, playHead) : playHead;
             foreach (ObjectRecorder rec in _take.ToArray())
             {
                 if (!rec.recording) continue;
@@ -357,6 +378,11 @@ namespace Timeline.WorldRecording
         {
             if (!a.associatedRecorders.Contains(b.recorderID)) a.associatedRecorders.Add(b.recorderID);
             if (!b.associatedRecorders.Contains(a.recorderID)) b.associatedRecorders.Add(a.recorderID);
+        }
+
+        private void KnowPoolees()
+        {
+            foreach (Poolee poolee in Object.FindObjectsOfType<Poolee>()) _knownPoolees.Add(poolee.GetInstanceID());
         }
 
         // Objects spawned from a crate since the recording began.
