@@ -19,8 +19,8 @@ public class BrokenBoneTests
         var body = TestGame.RecordAndPlay(6f, _ => { });
         game.Run(0.5f);
         var chest = body.Boxes.First(x => x.Bone == body.HipsBone);
-        GoreTests.Shoot(chest);
-        GoreTests.Shoot(chest);
+        ShootingTests.ShootAt(chest);
+        ShootingTests.ShootAt(chest);
         Assert.True(body.Limp, "two body shots leave the clone down");
         var arm = body.Boxes.First(x => x.Bone == body.Anim.GetBoneTransform(HumanBodyBones.LeftLowerArm));
         var floor = GoreTests.Named("Floor").Single().GetComponent<Collider>();

@@ -26,13 +26,13 @@ public class GoreTests
         var box = body.Boxes.First(x => x.Bone == leg);
         var shin = body.Boxes.First(x => x.Bone == body.Anim.GetBoneTransform(HumanBodyBones.LeftLowerLeg));
 
-        Shoot(box);
+        ShootingTests.ShootAt(box);
         Assert.Equal(1f, body.PartHits[7]);
         Assert.True(leg.localScale.x > 0.5f, "one shot leaves the leg on");
         Assert.False(body.Dead);
         AudioShots.Clear();
 
-        Shoot(box);
+        ShootingTests.ShootAt(box);
         Assert.True(leg.localScale.x < 0.01f, "the leg's bone collapses");
         var gib = Named("IxvaVel_Gib").Single();
         Assert.False(gib.GetComponent<Rigidbody>().isKinematic);
@@ -81,13 +81,13 @@ public class GoreTests
         var skin = body.Avatar.GetComponentInChildren<SkinnedMeshRenderer>();
         var mesh = skin.sharedMesh;
 
-        Shoot(box);
+        ShootingTests.ShootAt(box);
         skin.sharedMesh = null;   // nothing to cut: the attempt fails
-        Shoot(box);
+        ShootingTests.ShootAt(box);
         Assert.True(arm.localScale.x > 0.5f);
         Assert.Equal(2f, body.PartHits[4]);
         skin.sharedMesh = mesh;
-        Shoot(box);
+        ShootingTests.ShootAt(box);
         Assert.True(arm.localScale.x < 0.01f, "the next shot cuts");
     }
 
@@ -101,7 +101,7 @@ public class GoreTests
         var body = TestGame.RecordAndPlay(6f);
         game.Run(0.5f);
         var arm = body.Anim.GetBoneTransform(HumanBodyBones.LeftLowerArm);
-        Shoot(body.Boxes.First(x => x.Bone == arm));
+        ShootingTests.ShootAt(body.Boxes.First(x => x.Bone == arm));
         Assert.Single(Named("IxvaVel_Gib"));
         AudioShots.Clear();
 
@@ -122,9 +122,9 @@ public class GoreTests
         game.Run(1f);
         var before = WorldPlayer.playHead - 0.5f;
         var head = body.Boxes.First(x => x.Bone == body.HeadBone);
-        Shoot(head);
+        ShootingTests.ShootAt(head);
         Assert.True(body.HeadBone.localScale.x > 0.5f, "the first shot kills but leaves the head on");
-        Shoot(head);
+        ShootingTests.ShootAt(head);
         Assert.True(body.HeadBone.localScale.x < 0.01f);
         Assert.False(head.gameObject.activeSelf);
 
@@ -142,22 +142,6 @@ public class GoreTests
     }
 
     internal static GameObject[] Named(string name) => Engine.Live<GameObject>().Where(o => o.name == name).ToArray();
-
-    /// <summary>Fires a gun held 1.5 m in front of the hitbox straight at it, then runs a frame.</summary>
-    internal static void Shoot(CloneHitbox box)
-    {
-        var go = new GameObject("TestGun");
-        var gun = go.AddComponent<Gun>();
-        gun.firePointTransform = new GameObject("FirePoint").transform;
-        gun.firePointTransform.SetParent(go.transform, false);
-        go.AddComponent<BoxCollider>().size = Vector3.one * 0.1f;
-        var at = box.Col.bounds.center;
-        go.transform.position = at + Vector3.forward * 1.5f;
-        go.transform.rotation = Quaternion.LookRotation(at - go.transform.position);
-        gun.Fire();
-        Object.Destroy(go);
-        TestGame.Shared.Frame();
-    }
 
     /// <summary>Swings a blade held in the left hand through the hitbox at the given speed; true when it cut.</summary>
     private static bool Swing(Game.Launcher game, CloneHitbox box, float speed)

@@ -48,7 +48,7 @@ public class ShootingTests
     }
 
     /// <summary>The player fires from 2 m in front of the box (on the clone's +z side) straight at it; a frame runs.</summary>
-    private static void ShootAt(CloneHitbox box)
+    internal static void ShootAt(CloneHitbox box)
     {
         Vector3 at = box.transform.position;
         UnityEngine.Object.Destroy(Fire(at + Vector3.forward * 2f, at).gameObject);
