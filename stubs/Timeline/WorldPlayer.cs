@@ -97,7 +97,10 @@ namespace Timeline.WorldRecording
             if (recording)
             {
                 if (step <= 0f) return;
+                float was = playHead;
                 playHead += step;
+                // Recording over a take: its recorders play along (holding at their ends, no loop).
+                if (playing) PlayFrame(was, playHead);
                 CaptureFrame();
                 return;
             }
@@ -120,16 +123,28 @@ namespace Timeline.WorldRecording
 
         // ---- the user's commands ------------------------------------------------------------------------------
 
-        /// <summary>Starts a new take from 0 with the player's rig (stops whatever ran).</summary>
+        /// <summary>
+        /// Starts a new take from 0 with the player's rig (stops whatever ran). Pressed while a take plays, it records
+        /// over that take instead: the take plays from 0 along with the recording, and the new recorders join it.
+        /// </summary>
         public void Record()
         {
-            Stop();
-            _take.Clear();
-            _failed.Clear();
+            bool over = playing && !recording;
+            if (over)
+            {
+                Loop();
+                _failed.Clear();
+            }
+            else
+            {
+                Stop();
+                _take.Clear();
+                _failed.Clear();
+                _nextId = 1;
+                _properties.length = 0f;
+                _properties.recorderCount = 0;
+            }
             _heldLastFrame.Clear();
-            _nextId = 1;
-            _properties.length = 0f;
-            _properties.recorderCount = 0;
             playHead = 0f;
             paused = false;
             recording = true;
@@ -301,7 +316,7 @@ namespace Timeline.WorldRecording
         {
             recording = false;
             Unhook();
-            _properties.length = playHead;
+            _properties.length = playing ? Mathf.Max(_properties.length, playHead) : playHead;
             foreach (ObjectRecorder rec in _take.ToArray())
             {
                 if (!rec.recording) continue;
