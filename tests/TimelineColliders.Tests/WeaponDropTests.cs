@@ -115,8 +115,9 @@ public class WeaponDropTests
         var body = TestGame.RecordAndPlay(2f, _ => { });
         game.Rig.activeSeat = null;
         var copy = WorldPlayer.Instance.playbackRecorders.OfType<ATVRecorder>().Single().playbackObject;
-        Assert.True(Vector3.Distance(copy.GetComponentsInChildren<Collider>()[1].bounds.ClosestPoint(body.RightHand.position),
-            body.RightHand.position) < 0.35f);
+        var hand = body.RightHand.position;
+        Assert.True(Vector3.Distance(copy.transform.Find("Handlebar").GetComponent<Collider>().bounds.ClosestPoint(hand), hand) < 0.35f,
+            "the handlebar is within a hand's reach");
 
         ShootHead(body);
         game.Run(0.5f);
