@@ -1,5 +1,6 @@
 // Stand-in for Timeline: the world player: records a take (the player's rig, held entities, guns' shots, spawns and
-// whatever recorders other mods add), plays it back in a loop on game time, seeks, and saves and loads takes.
+// whatever recorders other mods add), also over a playing take that plays along, plays it back in a loop on game time,
+// seeks, and saves and loads takes.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -99,9 +100,14 @@ namespace Timeline.WorldRecording
                 if (step <= 0f) return;
                 float was = playHead;
                 playHead += step;
-                // Recording over a take: its recorders play along (holding at their ends, no loop).
-                if (playing) PlayFrame(was, playHead);
                 CaptureFrame();
+                // Recording over a take: its recorders play along (holding at their ends, no loop); what they spawn
+                // is theirs, not a spawn of the new recording.
+                if (playing)
+                {
+                    PlayFrame(was, playHead);
+                    KnowPoolees();
+                }
                 return;
             }
 
@@ -162,7 +168,7 @@ namespace Timeline.WorldRecording
             else Log.Warning("Recording without a player rig");
 
             _knownPoolees.Clear();
-            foreach (Poolee poolee in Object.FindObjectsOfType<Poolee>()) _knownPoolees.Add(poolee.GetInstanceID());
+            KnowPoolees();
             Hook();
             CaptureFrame();
             Log.Msg("Recording");
@@ -372,6 +378,11 @@ namespace Timeline.WorldRecording
         {
             if (!a.associatedRecorders.Contains(b.recorderID)) a.associatedRecorders.Add(b.recorderID);
             if (!b.associatedRecorders.Contains(a.recorderID)) b.associatedRecorders.Add(a.recorderID);
+        }
+
+        private void KnowPoolees()
+        {
+            foreach (Poolee poolee in Object.FindObjectsOfType<Poolee>()) _knownPoolees.Add(poolee.GetInstanceID());
         }
 
         // Objects spawned from a crate since the recording began.
