@@ -197,9 +197,7 @@ namespace UnityEngine
             public MinMaxCurve(float constant) { m_Min = m_Max = constant; m_TwoConstants = false; }
             public MinMaxCurve(float min, float max) { m_Min = min; m_Max = max; m_TwoConstants = true; }
 
-            public float constant { get => m_Max; set => m_Min = m_Max = value; }
-            public float constantMin { get => m_Min; set => m_Min = value; }
-            public float constantMax { get => m_Max; set => m_Max = value; }
+            internal float constant => m_Max;
 
             public static implicit operator MinMaxCurve(float constant) => new(constant);
 
@@ -214,10 +212,6 @@ namespace UnityEngine
 
             public MinMaxGradient(Color color) { m_Min = m_Max = color; m_TwoColors = false; }
             public MinMaxGradient(Color min, Color max) { m_Min = min; m_Max = max; m_TwoColors = true; }
-
-            public Color color { get => m_Max; set => m_Min = m_Max = value; }
-            public Color colorMin { get => m_Min; set => m_Min = value; }
-            public Color colorMax { get => m_Max; set => m_Max = value; }
 
             public static implicit operator MinMaxGradient(Color color) => new(color);
 
