@@ -490,6 +490,7 @@ namespace TimelineClones
                     TimelineClones.RagdollDrag.Update(_live);
                     CloneFists.Update(_live);
                     CloneMelee.Update(_live);
+                    CloneBreak.HandTick(_live);
                     CloneBody.UpdateStabs();
                     RagdollTimeline.Tick();
                     BloodTimeline.Tick();
@@ -598,6 +599,7 @@ namespace TimelineClones
             if (gun == null || gun.firePointTransform == null) return;
             try
             {
+                CloneAttack.CloneFired(gun);
                 var origin = gun.firePointTransform.position;
                 var dir = gun.firePointTransform.forward;
                 // Holds up to 16 hits, and RaycastNonAlloc fills at most that many per shot.
