@@ -23,7 +23,10 @@ namespace Il2CppSLZ.Marrow
         public Seat activeSeat;
     }
 
-    /// <summary>The player's physical body. The methods switch its state; the rigidbodies follow the ragdoll state.</summary>
+    /// <summary>
+    /// The player's physical body. The methods switch its state; the torso, knee and feet bodies are dynamic (forces move
+    /// them), held up by the rig while standing (no gravity) and falling when ragdolled.
+    /// </summary>
     public class PhysicsRig : MonoBehaviour
     {
         public Transform m_pelvis, m_head;
@@ -45,7 +48,7 @@ namespace Il2CppSLZ.Marrow
             yield return rbFeet;
         }
 
-        /// <summary>Lets the body go limp: its rigidbodies become dynamic.</summary>
+        /// <summary>Lets the body go limp: its rigidbodies fall under gravity.</summary>
         public void RagdollRig()
         {
             ragdolled = true;
@@ -60,7 +63,7 @@ namespace Il2CppSLZ.Marrow
         /// <summary>Gives control back to the locomotion that drives the rig.</summary>
         public void TurnOnRig() => ballLocoEnabled = true;
 
-        /// <summary>Back on its feet: the rigidbodies are driven (kinematic) again and at rest.</summary>
+        /// <summary>Back on its feet: the rigidbodies are held up by the rig again and at rest.</summary>
         public void UnRagdollRig()
         {
             ragdolled = false;
@@ -70,7 +73,8 @@ namespace Il2CppSLZ.Marrow
                 if (rb == null) continue;
                 rb.velocity = Vector3.zero;
                 rb.angularVelocity = Vector3.zero;
-                rb.isKinematic = true;
+                rb.isKinematic = false;
+                rb.useGravity = false;
             }
         }
     }

@@ -43,7 +43,7 @@ namespace Il2CppSLZ.StandIn
         /// <summary>
         /// A player standing at <paramref name="position"/> facing +z: "[RigManager]" with Health; "Avatar" (Avatar,
         /// Animator, a humanoid skeleton in T-pose named as HumanBodyBones, a skinned "Body" mesh); "PhysicsRig" (torso,
-        /// knee, feet and hand rigidbodies with colliders on layer 8, kinematic); "ControllerRig" (VRRoot with two
+        /// knee, feet and hand rigidbodies with colliders on layer 8; the hands kinematic, the rest standing); "ControllerRig" (VRRoot with two
         /// controllers); "RemapRig".
         /// </summary>
         public static RigManager CreatePlayer(Vector3 position)
@@ -231,6 +231,7 @@ namespace Il2CppSLZ.StandIn
             physics.feet = physics.rbFeet.gameObject;
             physics.leftHand = BuildHand(t, "Hand (left)", -1f);
             physics.rightHand = BuildHand(t, "Hand (right)", 1f);
+            physics.UnRagdollRig();
             return physics;
         }
 

@@ -1,5 +1,6 @@
 // Job 15, the grabbing half: a replayed clone's hand that reaches the player's arm holds it (CloneAttack.Tick), picks
-// the player up, carries and throws them, and they stand up after; without throwing, a yank snaps the arm.
+// the player up, carries and throws them, and they stand up after; without throwing, it pulls the pelvis and a yank
+// snaps the arm.
 using System.Linq;
 using Game;
 using Il2CppSLZ.Marrow;
@@ -50,15 +51,19 @@ public class CloneGrabTests
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public void WithoutThrowingAYankSnapsYourArm(bool clonesGrab)
+    public void WithoutThrowingAHoldPullsYouAndAYankSnapsYourArm(bool clonesGrab)
     {
         var game = TestGame.Level();
         using var noThrow = TestGame.Setting("Clones Fight Back", "Clones Pick You Up & Throw", false);
         using var grab = TestGame.Setting("Clones Fight Back", "Clones Grab You", clonesGrab);
         var health = game.Rig.health;
+        var pelvis = game.Rig.physicsRig.torso.rbPelvis;
         CloneSwingingItsArm(game);
         int shots = AudioShots.Count;
-        Until(game, () => WorldPlayer.playHead >= 2f, 3f);
+        Until(game, () => WorldPlayer.playHead >= 1.4f, 2f);
+        // Held 0.1 m above the forearm, the hand pulls the pelvis up toward itself.
+        Assert.Equal(clonesGrab, pelvis.velocity.y > 0.3f && Mathf.Abs(pelvis.velocity.x) < 0.01f);
+        Until(game, () => WorldPlayer.playHead >= 2f, 1f);
         Assert.False(game.Rig.physicsRig.ragdolled);
         bool snapped = AudioShots.All.Skip(shots).Any(s => s.Clip.name.Contains("snap"));
         Assert.Equal(clonesGrab, snapped);
@@ -67,7 +72,7 @@ public class CloneGrabTests
 
     /// <summary>
     /// A take of the player standing at the origin who swings the right arm up between 1.5 s and 1.75 s (4 m/s at
-    /// the hand); while it plays, the player stands beside the clone with the left forearm under the clone's right hand.
+    /// the hand); while it plays, the player stands beside the clone with the left forearm 0.1 m under the clone's right hand.
     /// </summary>
     private static CloneBody CloneSwingingItsArm(Launcher game)
     {
@@ -76,7 +81,7 @@ public class CloneGrabTests
             shoulder.localRotation = Quaternion.Euler(0f, 0f, Mathf.Clamp01((t - 1.5f) / 0.25f) * 90f));
         shoulder.localRotation = Quaternion.identity;
         Assert.True(WorldPlayer.playHead < 1f);
-        game.Rig.transform.position = new Vector3(1.3f, 0f, 0f);
+        game.Rig.transform.position = new Vector3(1.3f, -0.1f, 0f);
         return body;
     }
 
