@@ -194,15 +194,7 @@ public class DragTests
     private static CloneBody ShotClone(Launcher game)
     {
         var body = TestGame.RecordAndPlay(4f, _ => { });
-        var gun = new GameObject("Test Gun").AddComponent<Gun>();
-        gun.firePointTransform = gun.transform;
-        gun.transform.SetPositionAndRotation(body.HeadBone.position + new Vector3(0f, 0.06f, 1f), Quaternion.LookRotation(new Vector3(0f, 0f, -1f)));
-        var hand = Player.RightHand;
-        hand.m_CurrentAttachedGO = gun.gameObject;
-        gun.Fire();
-        hand.m_CurrentAttachedGO = null;
-        UnityEngine.Object.Destroy(gun.gameObject);
-        game.Frame();
+        ShootingTests.ShootAt(body.Boxes.First(b => b.Bone == body.HeadBone));
         Assert.True(body.Dead);
         Assert.True(RagdollDrag.IsLive(body.RecorderId));
         return body;
