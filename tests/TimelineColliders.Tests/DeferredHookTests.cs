@@ -48,9 +48,7 @@ public class DeferredHookTests
         Patches.Add("test-throws", h => throw new InvalidOperationException("no such code"));
         Patches.Prefix("test-missing-target", null, typeof(DeferredHookTests), nameof(CountCall));
         Patches.Prefix("test-when", target, typeof(DeferredHookTests), nameof(CountCall), () => _wanted);
-        for (float t = 0f; t < 20f && !TestGame.Log.Contains("Hook ready: test-missing-target"); t += 0.1f) game.Run(0.1f);
-
-        Assert.Contains("Hook ready: test-missing-target", TestGame.Log);
+        TestGame.Hooked("test-missing-target");
         Assert.Contains("Hook test-throws failed: no such code", TestGame.Log);
         Assert.Contains(BoneLib.StandIn.Menu.FindPage("Timeline Colliders/Problems").Elements,
             e => e.Name == "[Hooks] \"test-throws\" couldn't start (InvalidOperationException). That feature may not work; everything else is fine.");

@@ -185,8 +185,7 @@ public class DragTests
     private static Launcher Ready()
     {
         var game = TestGame.Level();
-        for (float t = 0f; t < 30f && !TestGame.Log.Contains("Hook ready: clones-ragdoll-playback"); t += 0.1f) game.Run(0.1f);
-        Assert.Contains("Hook ready: clones-ragdoll-playback", TestGame.Log);
+        TestGame.Hooked("clones-ragdoll-playback");
         return game;
     }
 

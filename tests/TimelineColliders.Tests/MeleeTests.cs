@@ -99,7 +99,7 @@ public class MeleeTests
     public void AStabHurtsBleedsSkipsTheGameStabAndSticksInADeadClone()
     {
         var game = TestGame.Level();
-        Hooked(game, "clone-stab");
+        TestGame.Hooked("clone-stab");
         using var on = TestGame.Setting(Combat, Combat, true);
         using var one = TestGame.Setting(Combat, "Melee Hits To Ragdoll", 1f);
         var body = TestGame.RecordAndPlay(1f, _ => { });
@@ -129,13 +129,6 @@ public class MeleeTests
     internal static CloneHitbox Box(CloneBody body, Transform bone) => body.Boxes.First(b => b.Bone == bone);
 
     private static int Drops() => Engine.Live<ParticleSystem>().Where(p => p.name == "Droplets").Sum(p => p.particleCount);
-
-    /// <summary>Runs frames until the deferred hook is applied (8 s into the level, one per half second).</summary>
-    internal static void Hooked(Launcher game, string id)
-    {
-        for (int i = 0; i < 60 * 60 && !TestGame.Log.Contains("Hook ready: " + id); i++) game.Frame();
-        Assert.Contains("Hook ready: " + id, TestGame.Log);
-    }
 
     /// <summary>One frame with the hand's palm at <paramref name="at"/> moving at <paramref name="velocity"/>; then
     /// the hand goes back, still.</summary>

@@ -111,7 +111,7 @@ public class RecordedTakeTests
     public void ReplayedVoiceAndTrackRideOutSmallDriftsAndJumpBackFromLargeOnes()
     {
         var game = TestGame.Level();
-        Hooked(game);
+        TestGame.Hooked();
         var track = new GameObject("Test Track").AddComponent<AudioSource>();
         track.clip = AudioClip.Create("Test Track", 8000 * 20, 1, 8000, false);
         WorldPlayer.Instance.referenceTrack = track;
@@ -138,7 +138,7 @@ public class RecordedTakeTests
     public void TheVoiceIsNudgedFromSixHundredthsOfDriftAndLetGoUnderTwoHundredths()
     {
         var game = TestGame.Level();
-        Hooked(game);
+        TestGame.Hooked();
         var voice = TestGame.RecordAndPlay(4f, _ => { }).HeadBone.GetComponent<AudioSource>();
         RunTo(game, 0.5f);
         foreach (var (drift, pitch) in new[] { (-0.05f, 1f), (-0.07f, 1.03f), (-0.03f, 1.03f), (-0.01f, 1f), (0.1f, 0.97f) })
@@ -240,13 +240,6 @@ public class RecordedTakeTests
 
     private static bool Groaning() =>
         Object.FindObjectsOfType<AudioSource>().Any(s => s.name == "IxvaVel_Groan" && s.transform.parent == null && s.isPlaying);
-
-    /// <summary>Runs the game until the mod's deferred hooks are all in.</summary>
-    private static void Hooked(Launcher game)
-    {
-        for (int i = 0; i < 60 * 60 && Wiggles.Patches.Pending; i++) game.Frame();
-        Assert.False(Wiggles.Patches.Pending);
-    }
 
     private static (GameObject car, GameObject wheel, Il2CppSLZ.Marrow.Seat seat) Car(string name)
     {

@@ -15,7 +15,7 @@ public class ScarsTests
     public void TheGameHitsLeaveHolesAndGashesOnBodiesUntilScarsGoOff()
     {
         var game = TestGame.Level();
-        MeleeTests.Hooked(game, "scars-attack");
+        TestGame.Hooked("scars-attack");
         var body = TestGame.RecordAndPlay(1f, _ => { });
         var chest = MeleeTests.Box(body, body.ChestBone);
 
@@ -42,7 +42,7 @@ public class ScarsTests
     public void ABluntHitLeavesNoScar()
     {
         var game = TestGame.Level();
-        MeleeTests.Hooked(game, "scars-attack");
+        TestGame.Hooked("scars-attack");
         var body = TestGame.RecordAndPlay(1f, _ => { });
         Hit(MeleeTests.Box(body, body.HeadBone).Col, AttackType.Blunt);
         Assert.Empty(Scars(null));
@@ -52,7 +52,7 @@ public class ScarsTests
     public void NoMoreThan160ScarsAtOnce()
     {
         var game = TestGame.Level();
-        MeleeTests.Hooked(game, "scars-attack");
+        TestGame.Hooked("scars-attack");
         var body = TestGame.RecordAndPlay(1f, _ => { });
         var col = MeleeTests.Box(body, body.HipsBone).Col;
         Hit(col, AttackType.Piercing);

@@ -49,6 +49,15 @@ public static class TestGame
         return game;
     }
 
+    /// <summary>Runs frames until the deferred hook is in (8 s into a level, one per half second); with no id, until
+    /// every queued hook is.</summary>
+    public static void Hooked(string id = null)
+    {
+        bool applied() => id == null ? !Wiggles.Patches.Pending : Log.Contains("Hook ready: " + id);
+        for (int i = 0; i < 60 * 60 && !applied(); i++) Shared.Frame();
+        Assert.True(applied(), "hook " + (id ?? "queue") + " applied");
+    }
+
     /// <summary>Presses a BoneMenu item as the player does.</summary>
     public static void Press(string page, string item) => Menu.Find(page, item).Press();
 

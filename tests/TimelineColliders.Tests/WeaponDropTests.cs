@@ -47,7 +47,7 @@ public class WeaponDropTests
         Assert.Equal(shots + 1, copy.shotsFired);
         Assert.True(copy.transform.position.y < 0.3f, "the dropped gun falls to the floor");
         Assert.True(Quaternion.Angle(cloneFinger.localRotation, Quaternion.identity) < curled / 2f, "the fingers relax");
-        for (int i = 0; i < 120 && !TestGame.Log.Contains("Hook ready: gun-fire"); i++) game.Frame();
+        TestGame.Hooked("gun-fire");
         copy.Fire();
         Assert.Equal(shots + 1, copy.shotsFired);
 
@@ -181,7 +181,7 @@ public class WeaponDropTests
     private static Game.Launcher Ready()
     {
         var game = TestGame.Level();
-        for (int i = 0; i < 60 * 60 && Wiggles.Patches.Pending; i++) game.Frame();
+        TestGame.Hooked();
         return game;
     }
 
