@@ -19,6 +19,8 @@ namespace Timeline.WorldRecording.Recorders
 
         /// <summary>Set by the world player: the recorder has had OnInitializedPlayback in the current pass.</summary>
         internal bool playbackStarted;
+        /// <summary>Set by the world player: the recorder has had OnHide(true) and not yet OnHide(false).</summary>
+        internal bool hidden;
 
         protected ObjectRecorder() { }
 

@@ -216,7 +216,7 @@ namespace Timeline.WorldRecording
             {
                 if (!rec.playbackStarted || !rec.StartsAtInitTime || rec.initTime <= time) continue;
                 Safe(rec, rec.OnPlaybackCompleted);
-                Safe(rec, () => rec.OnHide(true));
+                Hide(rec, true);
                 rec.playbackStarted = false;
             }
             playHead = time;
@@ -435,6 +435,7 @@ namespace Timeline.WorldRecording
                 ObjectRecorder rec = list[i];
                 if (rec.playbackStarted || (rec.StartsAtInitTime && to < rec.initTime)) continue;
                 rec.playbackStarted = true;
+                if (rec.hidden) Hide(rec, false);
                 Safe(rec, rec.OnInitializedPlayback);
             }
             for (int i = 0; i < list.Count; i++)
@@ -459,7 +460,7 @@ namespace Timeline.WorldRecording
                 if (!rec.playbackStarted) continue;
                 Safe(rec, rec.OnPlaybackCompleted);
                 rec.playbackStarted = false;
-                if (rec.StartsAtInitTime && rec.initTime > 0f) Safe(rec, () => rec.OnHide(true));
+                if (rec.StartsAtInitTime && rec.initTime > 0f) Hide(rec, true);
             }
             playHead = 0f;
             PlayFrame(NoEventsBefore, 0f);
@@ -473,7 +474,7 @@ namespace Timeline.WorldRecording
             {
                 if (rec.playbackStarted) Safe(rec, rec.OnPlaybackCompleted);
                 rec.playbackStarted = false;
-                Safe(rec, () => rec.OnHide(true));
+                Hide(rec, true);
                 Safe(rec, rec.ReleasePlayback);
             }
             playing = false;
@@ -481,6 +482,13 @@ namespace Timeline.WorldRecording
             playbackRecorders = null;
             if (referenceTrack != null) referenceTrack.Stop();
             Log.Msg("Stopped");
+        }
+
+        // Hides a recorder's playback, or shows it again when its playback starts again after a hide.
+        private void Hide(ObjectRecorder rec, bool hide)
+        {
+            rec.hidden = hide;
+            Safe(rec, () => rec.OnHide(hide));
         }
 
         // A recorder that throws is reported once and the others go on.

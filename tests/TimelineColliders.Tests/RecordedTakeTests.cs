@@ -208,7 +208,7 @@ public class RecordedTakeTests
     }
 
     [Fact]
-    public void HidingTheGoreRecorderOrGoingBackBeforeItsCutPutsTheHeadBack()
+    public void ARecordedCutComesBackOnASecondPlayAfterStopAndGoesWhenTheTakeGoesBackBeforeIt()
     {
         var game = TestGame.Level();
         ushort clone = TestGame.RecordAndPlay(2.5f, _ => { }).RecorderId;
@@ -219,17 +219,13 @@ public class RecordedTakeTests
         TestGame.Press("Timeline", "Stop");
         TestGame.Press("Timeline", "Play");
         RunTo(game, 1.2f);
-        var body = ClonesMod.BodyOf(clone);
-        var gore = WorldPlayer.Instance.Take.OfType<GoreRecorder>().Single();
-        Assert.True(CloneGore.IsCut(body, CloneGore.Head));
+        Assert.True(CloneGore.IsCut(ClonesMod.BodyOf(clone), CloneGore.Head));
 
-        gore.OnHide(true);
-        Assert.False(CloneGore.IsCut(body, CloneGore.Head));
-        game.Frame();
-        Assert.False(CloneGore.IsCut(body, CloneGore.Head), "a hidden recorder cuts nothing");
-        gore.OnHide(false);
-        game.Frame();
-        Assert.True(CloneGore.IsCut(body, CloneGore.Head));
+        TestGame.Press("Timeline", "Stop");
+        TestGame.Press("Timeline", "Play");
+        RunTo(game, 1.2f);
+        var body = ClonesMod.BodyOf(clone);
+        Assert.True(CloneGore.IsCut(body, CloneGore.Head), "the second Play cuts the head again");
 
         WorldPlayer.Instance.Seek(0.3f);
         game.Frame();
