@@ -141,6 +141,33 @@ public class GoreTests
         Assert.True(body.HeadBone.localScale.x > 0.5f, "playing on past the cut leaves the head on");
     }
 
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void WithLimbsRegrowOnAShotOffArmIsBackAfterRegrowAfterSecondsWithHealedScarsAtTheJoint(bool regrow)
+    {
+        var game = TestGame.Level();
+        using var a = TestGame.Setting(Gore, "Shots To Blow Limb Off", 1f);
+        using var b = TestGame.Setting(Gore, "Limbs Regrow", regrow);
+        using var c = TestGame.Setting(Gore, "Regrow After (seconds)", 5f);
+        using var d = TestGame.Setting("Shot Reactions", "Injuries", false);
+        var body = TestGame.RecordAndPlay(9f);
+        game.Run(0.5f);
+        var arm = body.Anim.GetBoneTransform(HumanBodyBones.LeftLowerArm);
+        var box = body.Boxes.First(x => x.Bone == arm);
+        ShootingTests.ShootAt(box);
+        var scars = Named("IxvaVel_Scar");
+
+        game.Run(4.8f);
+        Assert.True(arm.localScale.x < 0.01f && !box.gameObject.activeSelf, "still off before Regrow After seconds");
+        game.Run(0.4f);
+        Assert.Equal(regrow, arm.localScale.x > 0.5f);
+        Assert.Equal(regrow, box.gameObject.activeSelf && body.Boxes.Contains(box));
+        var healed = Named("IxvaVel_Scar").Except(scars).ToArray();
+        Assert.Equal(regrow ? 4 : 0, healed.Length);
+        Assert.All(healed, g => Assert.True(Vector3.Distance(g.transform.position, arm.position) < 0.15f, "at the elbow"));
+    }
+
     internal static GameObject[] Named(string name) => Engine.Live<GameObject>().Where(o => o.name == name).ToArray();
 
     /// <summary>Swings a blade held in the left hand through the hitbox at the given speed; true when it cut.</summary>

@@ -216,7 +216,8 @@ internal static class CloneGore
             col => { foreach (var h in body.Boxes) if (h != null && h.Col != null) Physics.IgnoreCollision(col, h.Col, true); });
         if (kit == null) return null;
 
-        var cut = new Cut { Body = body, Part = part, Time = time, Kit = kit, Boxes = new List<CloneHitbox>(), Owner = owner };
+        var cut = new Cut { Body = body, Part = part, Time = time, Made = UnityEngine.Time.time, Kit = kit,
+                            Boxes = new List<CloneHitbox>(), Owner = owner };
 
         // Hitboxes under the cut stop counting as the body and go with the piece.
         for (int i = body.Boxes.Count - 1; i >= 0; i--)
@@ -272,8 +273,9 @@ internal static class CloneGore
         body.PartHits[cut.Part] = 0; // It's on again, and takes as many hits as before.
     }
 
-    /// <summary>Puts this clone's limbs back on if the playhead has gone back before them,
-    /// and drops cuts whose clone is gone.</summary>
+    /// <summary>Puts this clone's limbs back on if the playhead has gone back before them, or,
+    /// with Limbs Regrow on, once a live cut is Regrow After seconds old, healed over with a ring
+    /// of scars; drops cuts whose clone is gone.</summary>
     internal static void Tick(float playhead)
     {
         for (int i = _cuts.Count - 1; i >= 0; i--)
@@ -285,6 +287,13 @@ internal static class CloneGore
             // 50 ms of slack, so a playhead sitting right on the cut doesn't restore and then cut
             // it again.
             if (playhead < cut.Time - .05f) Restore(i);
+            // A cut replayed from a take stays the take's.
+            else if (cut.Owner == null && ClonesMod.RegrowLimbs.Value
+                     && UnityEngine.Time.time >= cut.Made + ClonesMod.RegrowSeconds.Value)
+            {
+                Restore(i);
+                Scars.Ring(cut.Root.position, cut.Root.position - cut.Root.parent.position);
+            }
         }
 
         GoreKit.Tick();
@@ -313,6 +322,8 @@ internal static class CloneGore
         public CloneBody Body;
         public int Part;
         public float Time;
+        /// <summary>Game time when it was cut, for Limbs Regrow.</summary>
+        public float Made;
         public GoreKit.Cut Kit;
         public List<CloneHitbox> Boxes;
 
