@@ -62,16 +62,18 @@ namespace TimelineClones
         {
             var instructions = new List<CodeInstruction>(code);
             int patched = 0;
+            CodeInstruction limit = null;
             foreach (var instr in instructions)
             {
                 if (instr.opcode != OpCodes.Ldc_R8) continue;
                 // The limit is a double here, so it is matched with a tolerance rather than by
                 // exact equality.
                 if (!(instr.operand is double v) || System.Math.Abs(v - 0.1) > 1e-6) continue;
-                instr.operand = (double)JumpWhenOff;
+                limit = instr;
                 patched++;
             }
-            // Exactly one match counts as the expected code.
+            // Exactly one match counts as the expected code, and only then is it widened.
+            if (patched == 1) limit.operand = (double)JumpWhenOff;
             ClonesMod.Log.Msg(patched == 1 ? "Timeline voices: jump limit widened" :
                 $"Timeline voices: unexpected code ({patched} limits found), left as is");
             return instructions;

@@ -657,8 +657,9 @@ internal class CloneBody
         foreach (var bc in p.BladeCols)
             foreach (var h in body.Boxes)
                 if (h != null && h.Col != null) Physics.IgnoreCollision(bc, h.Col, true);
+        // Its stab joints come off in UpdateStabs, after the step: UnStab is game code, which must
+        // not run inside a contact event.
         _piercing.Add(p);
-        RemoveStabJoints(p);
     }
 
     /// <summary>Hook the game's stab so it skips our hitboxes.</summary>

@@ -500,6 +500,7 @@ namespace TimelineClones
                 }
                 catch (Exception e) { Log.Warning("Ragdoll drag failed: " + e.Message); }
             }
+            else _live.Clear(); // the bodies are gone, so late update has none left to drive
 
             // Everything below runs at most twice a second. For example, a scan at time 10.2 sets
             // the next one to 10.7.

@@ -116,9 +116,10 @@ namespace TimelineClones
             if (bleed)
             {
                 BloodFx.Hit(root.position, outward, outward, 2.6f);
-                // The body's jet rides on the parent bone, since the joint itself is collapsed; it
-                // is stronger and lasts longer than the piece's.
-                if (root.parent != null) AddSpurt(root.parent, ed, outward, 1f, 9f);
+                // The body's jet rides on the stump, which sits on the parent bone since the joint
+                // itself is collapsed, so it stops when the limb is put back; it is stronger and
+                // lasts longer than the piece's.
+                if (root.parent != null) AddSpurt(c.Stump.transform, ed, outward, 1f, 9f);
                 if (gib != null) AddSpurt(gib.Root, wound, woundOut, 0.4f, 4f);
             }
             return c;

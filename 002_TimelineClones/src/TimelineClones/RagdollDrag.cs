@@ -793,6 +793,9 @@ internal static class RagdollDrag
         CloneWrithe.Clear();
         LiveById.Clear();
         _all.Clear();
+        // A hand still holding lets go, so its grab joint does not stay pinned to the hand.
+        if (_left.Joint != null) Object.Destroy(_left.Joint);
+        if (_right.Joint != null) Object.Destroy(_right.Joint);
         _left.Joint = _right.Joint = null;
     }
 }

@@ -43,9 +43,11 @@ internal static class CrashGuard
             "Parts turned off because the game crashed while they started (set by Timeline Colliders)");
         LastVersion = _prefs.CreateEntry("LastVersion", "", "Version that ran last (set by Timeline Colliders)");
 
-        // A new version wipes safe mode, the crash count and the turned-off list, so a crash
-        // history from the old build never disables parts of the new one.
-        if (LastVersion.Value != version)
+        // A new version wipes safe mode, the crash count and the turned-off list, and skips the
+        // old build's loading marker, so a crash history from the old build never disables parts
+        // of the new one.
+        bool updated = LastVersion.Value != version;
+        if (updated)
         {
             if (SafeMode.Value || Crashes.Value != 0 || TurnedOff.Value.Length > 0)
                 IxvaVel.Log.Msg("Updated to " + version + ": safe mode and crash history cleared.");
@@ -83,7 +85,7 @@ internal static class CrashGuard
                 // Deleted after reporting so the same session is reported only once.
                 File.Delete(_playMarker);
             }
-            if (File.Exists(_marker))
+            if (!updated && File.Exists(_marker))
             {
                 var lines = File.ReadAllLines(_marker);
                 // Line 0 is the timestamp and line 1 the stage, matching the format written by
