@@ -10,7 +10,7 @@ namespace TimelineClones;
 /// </summary>
 internal static class BrokenBones
 {
-    internal const int NetFlag = 32;
+    internal const int BreakFlag = 32;
     private const float ArmAngle = -65f; // elbow: toward the torso's front
     private const float LegAngle = 60f;  // knee: opposite the torso's front (i.e. bent backward)
 

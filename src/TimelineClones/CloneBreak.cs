@@ -84,7 +84,7 @@ internal static class CloneBreak
     GoreAudio.Snap(at);
     // Breaks travel on the gore channel offset by 32, keeping them apart from wound codes on the
     // same stream.
-    ClonesMod.OnGore(body.RecorderId, part + 32, Vector3.zero, null);
+    ClonesMod.OnGore(body.RecorderId, BrokenBones.BreakFlag + part, Vector3.zero, null);
     if (RagdollDrag.LiveById.TryGetValue(body.RecorderId, out var live))
       Loosen(live, part);
     else if (part >= 7 && !body.Dead)

@@ -75,7 +75,7 @@ namespace TimelineClones
         {
             public float Time;
             public ushort Rig;
-            public byte Part;          // 32 and up: a break, not a cut
+            public byte Part;          // BreakFlag and up: a break, not a cut
             public Vector3 Velocity;
             public GoreKit.Gib Source;                       // live handle, only valid while recording
             public readonly List<float> T = new();
@@ -125,11 +125,11 @@ namespace TimelineClones
                 if (e.Time > time) continue;
                 CloneBody body = ClonesMod.BodyOf(e.Rig);
                 if (body == null) continue;
-                if (e.Part >= 32)
+                if (e.Part >= BrokenBones.BreakFlag)
                 {
                     // Breaks are replayed every frame from the event time onward, with the part offset
-                    // by 32 removed.
-                    CloneBreak.Replay(body, e.Part - 32);
+                    // by BreakFlag removed.
+                    CloneBreak.Replay(body, e.Part - BrokenBones.BreakFlag);
                     continue;
                 }
                 CloneGore.Cut cut = CloneGore.Find(body, e.Part);

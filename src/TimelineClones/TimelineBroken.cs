@@ -25,10 +25,9 @@ namespace TimelineClones;
 internal static class BrokenBones
 {
     /// <summary>
-    /// Serves as the hide flags of the shard mesh and material, and as the base of the gore code
-    /// sent for a break; for example, part 8 is sent as 40.
+    /// The base of the gore code sent for a break; for example, part 8 is sent as 40.
     /// </summary>
-    internal const int NetFlag = 32;
+    internal const int BreakFlag = 32;
     /// <summary>
     /// Seconds after a break during which FixedTick keeps re-applying the entry's ignore action to
     /// the severed piece's colliders.
@@ -375,7 +374,7 @@ internal static class BrokenBones
                      ?? Shader.Find("Sprites/Default");
             if (sh == null) return null;
 
-            _shardMat = new Material(sh) { name = "IxvaVel_BoneShard", hideFlags = (HideFlags)NetFlag, renderQueue = 2000 };
+            _shardMat = new Material(sh) { name = "IxvaVel_BoneShard", hideFlags = HideFlags.DontUnloadUnusedAsset, renderQueue = (int)RenderQueue.Geometry };
             // Where the shader exposes them, blending is set to one/zero with depth writing on and
             // culling off, so the shard draws opaque and from both sides.
             if (_shardMat.HasProperty("_SrcBlend")) { _shardMat.SetFloat("_SrcBlend", 1f); _shardMat.SetFloat("_DstBlend", 0f); _shardMat.SetFloat("_ZWrite", 1f); _shardMat.SetFloat("_Cull", 0f); }
@@ -452,7 +451,7 @@ internal static class BrokenBones
             tris.Add(tip + i); tris.Add(tip + (i + 1) % 3); tris.Add(6 + i * 2);
         }
 
-        var mesh = new Mesh { name = "IxvaVel_BoneShard", hideFlags = (HideFlags)NetFlag };
+        var mesh = new Mesh { name = "IxvaVel_BoneShard", hideFlags = HideFlags.DontUnloadUnusedAsset };
         mesh.vertices = v.ToArray();
         mesh.colors = cols.ToArray();
         // An all-zero UV array gives the mesh a UV channel.
@@ -577,8 +576,8 @@ internal static class CloneBreak
         Mark(body, part);
 
         GoreAudio.Snap(at);
-        // The recording gets NetFlag plus the part, which Replay later repeats.
-        ClonesMod.OnGore(body.RecorderId, BrokenBones.NetFlag + part, Vector3.zero, null);
+        // The recording gets BreakFlag plus the part, which Replay later repeats.
+        ClonesMod.OnGore(body.RecorderId, BrokenBones.BreakFlag + part, Vector3.zero, null);
 
         // A live ragdoll only has its joint loosened.
         if (RagdollDrag.LiveById.TryGetValue(body.RecorderId, out var live)) Loosen(live, part);
