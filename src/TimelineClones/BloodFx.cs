@@ -367,7 +367,7 @@ internal static class BloodFx
         // One shared buffer of 12 hits is allocated once; hits beyond 12 are not seen.
         _hits ??= new Il2CppStructArray<RaycastHit>(12);
         // Layer 2 is the built-in Ignore Raycast layer.
-        var count = Physics.RaycastNonAlloc(origin, dir, _hits, dist, ~(1 << 2), QueryTriggerInteraction.Ignore); // all but Ignore Raycast
+        var count = Physics.RaycastNonAlloc(origin, dir, _hits, dist, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore); // all but Ignore Raycast
         var bestDist = float.MaxValue;
         var found = false;
         var rig = Player.RigManager;

@@ -169,7 +169,7 @@ internal static class CloneAttack
         // The mask leaves out layer 2, Unity's Ignore Raycast layer. The trace stops 2 cm before
         // the entry point, so only things in front of it count.
         var hits = Physics.RaycastAll(from, dir,
-            Mathf.Max(0f, distance - 0.02f), ~(1 << 2), QueryTriggerInteraction.Ignore);
+            Mathf.Max(0f, distance - 0.02f), Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         foreach (RaycastHit hit in hits)
         {
             Collider c = hit.collider;

@@ -17,7 +17,7 @@ internal static class CloneGore
     internal const int Head = 2;
 
     /// <summary>
-    /// Matches the 12.25 squared speed check in OnBlade.
+    /// The slowest blade speed (m/s) that OnBlade counts as a swing.
     /// </summary>
     private const float CutSpeed = 3.5f;
 
@@ -80,8 +80,7 @@ internal static class CloneGore
     /// has to bite.</summary>
     internal static void OnBlade(CloneHitbox box, Vector3 v, Vector3 at)
     {
-        // 12.25 is 3.5 squared.
-        if (!ClonesMod.GoreCuts || v.sqrMagnitude < 12.25f) return;  // Less than 3.5 m/s isn't a swing.
+        if (!ClonesMod.GoreCuts || v.sqrMagnitude < CutSpeed * CutSpeed) return;  // Less than 3.5 m/s isn't a swing.
         try
         {
             var body = box.Body;

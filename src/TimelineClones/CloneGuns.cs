@@ -599,7 +599,7 @@ internal static class CloneGuns
         Vector3 origin = new Vector3(t.position.x, bottom + 0.05f, t.position.z);
         _hits ??= new Il2CppStructArray<RaycastHit>(16);
         // Up to 16 hits, 60 m down. Layer 2 (Ignore Raycast) and triggers are ignored.
-        int n = Physics.RaycastNonAlloc(origin, Vector3.down, _hits, 60f, ~(1 << 2), QueryTriggerInteraction.Ignore);
+        int n = Physics.RaycastNonAlloc(origin, Vector3.down, _hits, 60f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         float d = 60f;
         for (int i = 0; i < n; i++)
         {

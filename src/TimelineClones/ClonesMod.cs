@@ -607,7 +607,7 @@ namespace TimelineClones
                 _hits ??= new Il2CppStructArray<RaycastHit>(16);
                 // Up to 300 units along the barrel with the given layer mask. Triggers are
                 // ignored, so only solid colliders can stop the shot.
-                int n = Physics.RaycastNonAlloc(origin, dir, _hits, 300f, -5, QueryTriggerInteraction.Ignore);
+                int n = Physics.RaycastNonAlloc(origin, dir, _hits, 300f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
                 RaycastHit hit = default;
                 float best = float.MaxValue;
                 // RaycastNonAlloc doesn't sort its results, so this keeps the hit with the

@@ -213,7 +213,7 @@ internal static class GoreArt
         var d = x * x + y * y;
         var swell = Fbm(x * 2.2f + seed, y * 2.2f, seed + 11, 3);
         var knurl = 1f - Math.Abs(2f * Fbm(x * 3.4f, y * 3.4f + seed, seed + 13, 3) - 1f);
-        var grain = Value(x * 11f, y * 11f, seed + Rings) - 0.5f;
+        var grain = Value(x * 11f, y * 11f, seed + 12) - 0.5f;
         return 0.16f * (1f - d) + 0.75f * (swell - 0.5f) + 0.24f * (knurl - 0.6f) + 0.07f * grain;
     }
 

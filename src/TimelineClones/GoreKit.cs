@@ -79,7 +79,7 @@ namespace TimelineClones
             // radius becomes 0.0275.
             float s = Mathf.Clamp(height / 1.76f, 0.3f, 4f);
             float r = Radius[part] * s;
-            int layer = 0; // the body is on art
+            int layer = ArtLayer; // the body is on art
             Vector3 outward = root.position - (root.parent != null ? root.parent.position : root.position);
             // A joint sitting on its parent, or one with no parent, has no direction of its own,
             // so up is used.
@@ -119,8 +119,8 @@ namespace TimelineClones
                 // The body's jet rides on the stump, which sits on the parent bone since the joint
                 // itself is collapsed, so it stops when the limb is put back; it is stronger and
                 // lasts longer than the piece's.
-                if (root.parent != null) AddSpurt(c.Stump.transform, ed, outward, 1f, 9f);
-                if (gib != null) AddSpurt(gib.Root, wound, woundOut, 0.4f, 4f);
+                if (root.parent != null) AddSpurt(c.Stump.transform, ed, outward, 1f, BodyBleedSeconds);
+                if (gib != null) AddSpurt(gib.Root, wound, woundOut, 0.4f, PieceBleedSeconds);
             }
             return c;
         }
@@ -606,7 +606,7 @@ namespace TimelineClones
             EnsureLook();
             // Group 0 is an upper segment, 1 a lower one, 2 the head; each has two variants,
             // picked at random.
-            int group = part switch { 4 or 6 or 8 or 10 => 1, Head => 2, _ => 0 };
+            int group = part switch { 4 or 6 or 8 or 10 => GoreArt.TwoBones, Head => GoreArt.Neck, _ => GoreArt.Limb };
             int v = group * 2 + UnityEngine.Random.Range(0, 2);
             if (_stumps[v] == null) _stumps[v] = ToMesh(GoreArt.Stump(group, 11 + v * 6));
             var go = new GameObject("IxvaVel_Gore") { layer = layer };
