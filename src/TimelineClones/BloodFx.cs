@@ -169,10 +169,9 @@ internal static class BloodFx
         }
 
         // The drop falls somewhere near where the stream is going.
-        var land = dir;
         // At higher pressure the landing point moves farther along the horizontal stream
         // direction, up to 1.1 m at full pressure.
-        var parallel = Vector3.ProjectOnPlane(land, Vector3.up) * (pressure * 1.1f);
+        var parallel = Vector3.ProjectOnPlane(dir, Vector3.up) * (pressure * 1.1f);
         // Starting 0.2 m higher lets the downward ray find a floor at or just above the emit
         // point.
         if (CastSurface(point + parallel + new Vector3(Random.Range(-0.06f, 0.06f), 0f, Random.Range(-0.06f, 0.06f)) + Vector3.up * 0.2f,

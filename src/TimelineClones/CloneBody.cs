@@ -690,7 +690,7 @@ internal class CloneBody
         if (p.Slash == null) return;
         try
         {
-            foreach (var point in (Il2CppArrayBase<StabSlash.StabPoint>)p.Slash.stabPoints)
+            foreach (var point in p.Slash.stabPoints)
             {
                 var joints = point != null ? point.stabJoints : null;
                 if (joints == null) continue;

@@ -12,7 +12,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -207,7 +206,7 @@ internal static class GoreAudio
                     part[i] = sample;
                 }
                 var clip = AudioClip.Create("IxvaVel_Groan" + clips.Count, part.Length, 1, rate, false);
-                clip.SetData((Il2CppStructArray<float>)part, 0);
+                clip.SetData(part, 0);
                 // Marks the clip so that unloading unused assets does not destroy a clip that is
                 // cached here and reused.
                 clip.hideFlags = HideFlags.DontUnloadUnusedAsset;
@@ -494,7 +493,7 @@ internal static class GoreAudio
             if (i > s.Length - Fade) s[i] *= (s.Length - i) / (float)Fade;
         }
         var clip = AudioClip.Create("IxvaVel_Gore_" + name, s.Length, 1, Rate, false);
-        clip.SetData((Il2CppStructArray<float>)s, 0);
+        clip.SetData(s, 0);
         clip.hideFlags = HideFlags.DontUnloadUnusedAsset;
         return clip;
     }

@@ -681,10 +681,9 @@ namespace TimelineClones
             if (_gore != null) return;
             // The PBR Lit shader is tried first and plain URP Lit is the fallback. Every property
             // is checked before it is set, since the two differ.
-            var m = new Material(Shader.Find("Universal Render Pipeline/Lit (PBR Workflow)")
+            _gore = new Material(Shader.Find("Universal Render Pipeline/Lit (PBR Workflow)")
                                  ?? Shader.Find("Universal Render Pipeline/Lit"))
             { name = "IxvaVel_Gore", hideFlags = HideFlags.DontUnloadUnusedAsset };
-            _gore = m;
             if (_gore.HasProperty("_BaseColor")) _gore.SetColor("_BaseColor", Color.white);
             if (_gore.HasProperty("_Color")) _gore.SetColor("_Color", Color.white);
             if (_gore.HasProperty("_Metallic")) _gore.SetFloat("_Metallic", 0f);

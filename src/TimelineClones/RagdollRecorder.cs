@@ -73,7 +73,7 @@ namespace TimelineClones
                 // Uses the same rule as IsRagdolled: a live drag, or a playing track whose first
                 // sample is at or before the play head. As a Harmony prefix, returning false skips
                 // the stock Playback.
-                ushort id = ((ObjectRecorder)__instance).recorderID;
+                ushort id = __instance.recorderID;
                 if (RagdollDrag.IsLive(id)) return false;
                 float head = WorldPlayer.playHead;
                 foreach (var rec in Playing)
