@@ -217,13 +217,13 @@ internal static class BloodFx
         var drops = Mathf.RoundToInt(22f * amount);
         for (var i = 0; i < drops; i++)
         {
-            var blast = i % 4 == 0;
+            var backSpray = i % 4 == 0;
             // Back-spray droplets are slower, at 1.5–3 m/s, than blade-direction droplets, at
             // 1.5–6 m/s.
-            var d = ((blast ? normal : dir) + Random.insideUnitSphere * (blast ? 0.5f : 0.35f)).normalized * Random.Range(1.5f, blast ? 3f : 6f);
+            var d = ((backSpray ? normal : dir) + Random.insideUnitSphere * (backSpray ? 0.5f : 0.35f)).normalized * Random.Range(1.5f, backSpray ? 3f : 6f);
             p.position = point + Random.insideUnitSphere * 0.015f;
             p.velocity = d;
-            p.startSize = Random.Range(0.006f, 0.022f) * (blast ? 0.8f : 1f);
+            p.startSize = Random.Range(0.006f, 0.022f) * (backSpray ? 0.8f : 1f);
             _drops.Emit(p, 1);
         }
 
@@ -495,18 +495,18 @@ internal static class BloodFx
         }
 
         // Low-frequency angular wobble: one blob, ragged rim.
-        var freqs = new float[8];
+        var amps = new float[8];
         var phases = new float[8];
         for (var k = 0; k < 8; k++)
         {
             // Higher harmonics get smaller amplitudes, so the rim wobbles instead of spiking.
-            freqs[k] = (0.05f + Rand() * 0.07f) / (1f + k * 0.6f);
+            amps[k] = (0.05f + Rand() * 0.07f) / (1f + k * 0.6f);
             phases[k] = Rand() * Mathf.PI * 2f;
         }
 
         // Satellite blobs around the parent.
-        var satGain = variant == 2 ? 10 : variant == 1 ? 18 : 0;
-        var sats = new Vector3[satGain];
+        var satCount = variant == 2 ? 10 : variant == 1 ? 18 : 0;
+        var sats = new Vector3[satCount];
         for (var i = 0; i < sats.Length; i++)
         {
             var a = Rand() * Mathf.PI * 2f;
@@ -541,7 +541,7 @@ internal static class BloodFx
                     float boundary = variant == 3 ? 0.42f : variant == 1 ? 0.36f : 0.6f;
                     for (var k = 0; k < 8; k++)
                     {
-                        boundary += freqs[k] * Mathf.Sin(ang * (k + 2) + phases[k]);
+                        boundary += amps[k] * Mathf.Sin(ang * (k + 2) + phases[k]);
                     }
 
                     if (variant == 1)

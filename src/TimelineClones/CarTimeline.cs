@@ -469,8 +469,8 @@ namespace TimelineClones
             // The copy's poolee loses its crate, so it isn't taken for a spawned one.
             try
             {
-                Poolee pool = _copy.GetComponentInChildren<Poolee>();
-                if (pool != null) pool.SpawnableCrate = null;
+                Poolee poolee = _copy.GetComponentInChildren<Poolee>();
+                if (poolee != null) poolee.SpawnableCrate = null;
             }
             catch { /* left alone, which only matters in that one case */ }
 

@@ -69,7 +69,7 @@ internal class CloneBody
     private static readonly List<(CloneHitbox box, Vector3 rel, Vector3 at)> _stabHits = new();
     /// <summary>id -> is this rigidbody a blade?</summary>
     private static readonly Dictionary<int, bool> _bladeCache = new();
-    private static readonly List<(Transform bone, Vector3 local, Vector3 nrm, float since, float nextSprout)> _wounds = new();
+    private static readonly List<(Transform bone, Vector3 local, Vector3 nrm, float until, float nextSprout)> _wounds = new();
 
     private sealed class Piercing
     {
@@ -199,9 +199,9 @@ internal class CloneBody
         b.ChestBone = chest;
 
         // Torso spans hips to chest, then chest to neck; the head sphere sits up off the bone.
-        var headTop = anim.GetBoneTransform(HumanBodyBones.Neck) ?? head;
+        var neck = anim.GetBoneTransform(HumanBodyBones.Neck) ?? head;
         b.Capsule(hips, chest, 0.13f * s);
-        b.Capsule(chest, headTop, 0.14f * s);
+        b.Capsule(chest, neck, 0.14f * s);
         b.Sphere(head, 0.11f * s, 0.06f * s);
 
         // Arms, hands and legs.
@@ -608,7 +608,7 @@ internal class CloneBody
         var t = box.transform;
         // At most 25 wounds bleed at once; the oldest is dropped first.
         if (_wounds.Count > 24) _wounds.RemoveAt(0);
-        // Stored in the box's local space so the wound follows the bone as it moves; since holds
+        // Stored in the box's local space so the wound follows the bone as it moves; until holds
         // the time it stops bleeding, nextSprout the next spurt.
         _wounds.Add((t, t.InverseTransformPoint(at), t.InverseTransformDirection(normal),
             Time.time + 2.5f, Time.time + 0.12f));
@@ -777,8 +777,8 @@ internal class CloneBody
         for (int i = _wounds.Count - 1; i >= 0; i--)
         {
             var w = _wounds[i];
-            // since is the end time set in Bleed, so a wound expires 2.5 s after it was made.
-            if (w.bone == null || Time.time > w.since)
+            // until is the end time set in Bleed, so a wound expires 2.5 s after it was made.
+            if (w.bone == null || Time.time > w.until)
             {
                 _wounds.RemoveAt(i);
                 continue;
@@ -788,7 +788,7 @@ internal class CloneBody
             var nrm = w.bone.TransformDirection(w.nrm);
             BloodFx.Hit(at, nrm, nrm, 0.35f); // world direction: the parent may be scaled
             // Tuples in a list are copies, so the updated entry has to be written back.
-            _wounds[i] = (w.bone, w.local, w.nrm, w.since, Time.time + Random.Range(0.1f, 0.2f));
+            _wounds[i] = (w.bone, w.local, w.nrm, w.until, Time.time + Random.Range(0.1f, 0.2f));
         }
 
         for (int i = _piercing.Count - 1; i >= 0; i--)
@@ -805,16 +805,16 @@ internal class CloneBody
             int key = p.Blade.GetInstanceID();
             bool stuck = _stuckBlades.TryGetValue(key, out var sj) && sj != null;
             bool held = Held(p);
-            var host = StillIn(p);
+            var lodgedIn = StillIn(p);
 
             // Held, in the body and moving fast: count it as a stab once.
-            if (p.Hit == false && held && host != null && !p.Blade.isKinematic)
+            if (p.Hit == false && held && lodgedIn != null && !p.Blade.isKinematic)
             {
                 var v = p.Blade.velocity;
                 if (v.sqrMagnitude > 0.8f * 0.8f)
                 {
                     p.Hit = true;
-                    p.Body.StabAt(host, p.Blade, v);
+                    p.Body.StabAt(lodgedIn, p.Blade, v);
                 }
             }
 
@@ -825,15 +825,15 @@ internal class CloneBody
                 _stuckBlades.Remove(key);
                 stuck = false;
             }
-            else if (!stuck && !held && host != null && p.Body.Dead && ClonesMod.StabSticking.Value)
+            else if (!stuck && !held && lodgedIn != null && p.Body.Dead && ClonesMod.StabSticking.Value)
             {
-                TryStick(p.Blade, host);
+                TryStick(p.Blade, lodgedIn);
                 stuck = _stuckBlades.TryGetValue(key, out sj) && sj != null;
             }
 
             // A blade is made solid again only after 0.3 s since its last contact with no hitbox
             // near it, so a blade in the middle of a slash isn't pushed back out.
-            if (!stuck && Time.time - p.Since >= 0.3f && host == null)
+            if (!stuck && Time.time - p.Since >= 0.3f && lodgedIn == null)
             {
                 Unpierce(p);
                 _piercing.RemoveAt(i);
@@ -866,16 +866,16 @@ internal class CloneBody
         if (blade.GetComponentInParent<StabSlash>() == null &&
             blade.GetComponentInChildren<StabSlash>() == null) return;
         int key = blade.GetInstanceID();
-        if (_stuckBlades.TryGetValue(key, out var hit) && hit != null) return;
+        if (_stuckBlades.TryGetValue(key, out var existing) && existing != null) return;
         // A real grip already holds this blade with its own joint; ours takes over wrongly.
         if (blade.GetComponent<ConfigurableJoint>() != null) return;
-        var body = box.Col != null ? box.Col.attachedRigidbody : null;
+        var boxRb = box.Col != null ? box.Col.attachedRigidbody : null;
         // A kinematic hitbox can't carry a joint load, so the blade only sticks to a non-kinematic
         // one.
-        if (body == null || body.isKinematic) return;
+        if (boxRb == null || boxRb.isKinematic) return;
 
         var j = blade.gameObject.AddComponent<FixedJoint>();
-        j.connectedBody = body;
+        j.connectedBody = boxRb;
         // A firm pull of 700 force units frees the blade, so it can still be tugged out.
         j.breakForce = 700f;
         j.breakTorque = 700f;

@@ -105,11 +105,11 @@ internal static class CloneDamage
             velocity += back * speed + Vector3.up * (speed * 0.25f);
         }
 
-        Vector3 qv = Vector3.ProjectOnPlane(body.Velocity, Vector3.up);
+        Vector3 flatVelocity = Vector3.ProjectOnPlane(body.Velocity, Vector3.up);
         // Only above 0.5 m/s of flat movement, so a clone standing still doesn't drift.
-        if (ClonesMod.KeepMomentum.Value && qv.sqrMagnitude > 0.25f)
+        if (ClonesMod.KeepMomentum.Value && flatVelocity.sqrMagnitude > 0.25f)
         {
-            Vector3 keep = Vector3.ClampMagnitude(qv * Mathf.Clamp(ClonesMod.MomentumBoost.Value, 0f, 10f), 40f);
+            Vector3 keep = Vector3.ClampMagnitude(flatVelocity * Mathf.Clamp(ClonesMod.MomentumBoost.Value, 0f, 10f), 40f);
             velocity += keep + Vector3.up * Mathf.Min(keep.magnitude * 0.25f, 4f);
         }
 

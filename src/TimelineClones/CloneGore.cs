@@ -68,8 +68,8 @@ internal static class CloneGore
 
             // Hits stay counted after an attempt that fails, so the next shot tries again.
             body.PartHits[part] += multiplier;
-            float hits = part == Head ? ClonesMod.GoreHeadShots.Value : ClonesMod.GoreLimbShots.Value;
-            if (body.PartHits[part] < Mathf.Round(hits)) return;
+            float hitsNeeded = part == Head ? ClonesMod.GoreHeadShots.Value : ClonesMod.GoreLimbShots.Value;
+            if (body.PartHits[part] < Mathf.Round(hitsNeeded)) return;
 
             TakeOff(body, part, dir.normalized * 5f + Vector3.up * 1.5f);
         }

@@ -277,10 +277,10 @@ internal static class CloneGuns
         }
         var hands = new[] { body.LeftHand, body.RightHand };
         int n = 0;
-        foreach (var or in player.playbackRecorders)
+        foreach (var recorder in player.playbackRecorders)
         {
             // ATV recorders are never dropped.
-            if (or is not MarrowEntityRecorder rec || or is ATVRecorder || IsDropped(rec)) continue;
+            if (recorder is not MarrowEntityRecorder rec || recorder is ATVRecorder || IsDropped(rec)) continue;
             var obj = rec.playbackObject;
             if (obj == null || !obj.activeInHierarchy || HeldBy(obj, hands, body, everyone) == null) continue;
             n += Drop(rec, obj, body);
@@ -309,13 +309,13 @@ internal static class CloneGuns
         // each holster twice.
         _extras.RemoveAll(e => e.Clone == body.RecorderId);
         var rec = player.GetObjectRecorder(body.RecorderId) as RigmanagerRecorder;
-        var list = rec?.rigmanagerExtrasTracker;
-        if (list == null) return;
+        var tracker = rec?.rigmanagerExtrasTracker;
+        if (tracker == null) return;
         // The field is looked up once, on the type of the first tracker seen, and reused for every
         // later body.
         if (_extrasField == null)
-            _extrasField = list.GetType().GetField("spawnedObjects", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-        if (_extrasField?.GetValue(list) is not List<GameObject> spawned) return;
+            _extrasField = tracker.GetType().GetField("spawnedObjects", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+        if (_extrasField?.GetValue(tracker) is not List<GameObject> spawned) return;
         foreach (var obj in spawned)
         {
             if (obj == null) continue;
@@ -360,9 +360,9 @@ internal static class CloneGuns
             // Only within 3 s of playhead after the body went down. A playhead more than 0.1 s
             // before the death, after a seek back, is skipped.
             if (body == null || !body.GunsDown || now - body.DownTime > 3f || now < body.DownTime - 0.1f) continue;
-            foreach (var or in player.playbackRecorders)
+            foreach (var recorder in player.playbackRecorders)
             {
-                if (or is not MarrowEntityRecorder rec || or is ATVRecorder || IsDropped(rec)) continue;
+                if (recorder is not MarrowEntityRecorder rec || recorder is ATVRecorder || IsDropped(rec)) continue;
                 var obj = rec.playbackObject;
                 // Parented objects are left to OnDeath and HeldBy; only free objects are swept.
                 if (obj == null || !obj.activeInHierarchy || obj.transform.parent != null) continue;
@@ -450,11 +450,11 @@ internal static class CloneGuns
     {
         // A rigidbody is changed and recorded only once, even if found twice.
         var seen = new HashSet<int>();
-        var me = obj.GetComponentInChildren<MarrowEntity>() ?? obj.GetComponentInParent<MarrowEntity>();
-        if (me != null)
+        var entity = obj.GetComponentInChildren<MarrowEntity>() ?? obj.GetComponentInParent<MarrowEntity>();
+        if (entity != null)
         {
             Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<MarrowBody> bodies = null;
-            try { bodies = me.Bodies; } catch { }
+            try { bodies = entity.Bodies; } catch { }
             if (bodies != null)
                 foreach (var b in bodies)
                 {
@@ -548,9 +548,9 @@ internal static class CloneGuns
         float y = any != null ? any.position.y : obj.transform.position.y;
         // If the object has moved down by more than 2 mm since the last step, the nudge is reset
         // and skipped for this step.
-        bool rising = lastY - y > 0.002f;
+        bool movedDown = lastY - y > 0.002f;
         lastY = y;
-        if (rising) { speed = 0f; return; }
+        if (movedDown) { speed = 0f; return; }
         float gap = GapBelow(obj);
         // Within 1 cm of what is below, or with nothing found under it, it counts as resting.
         if (gap <= 0.01f) { speed = 0f; return; }

@@ -38,7 +38,7 @@ namespace TimelineClones
         /// The last weapon to land a hit and when, shared by both hands: a different weapon may hit
         /// at once, the same one waits out Cooldown.
         /// </summary>
-        private static int _lastRb;
+        private static int _lastRbId;
         private static float _lastHit;
 
         internal static void Update(List<CloneBody> bodies)
@@ -101,8 +101,8 @@ namespace TimelineClones
             int rbId = rb.GetInstanceID();
             // One hit per swing: a weapon already touching a body does not hit again, and the same
             // weapon has to wait out the cooldown.
-            bool kill = !wasTouching && (rbId != _lastRb || Time.time >= _lastHit + Cooldown);
-            bool edge = false;  // some weapon collider is touching some hitbox
+            bool canHit = !wasTouching && (rbId != _lastRbId || Time.time >= _lastHit + Cooldown);
+            bool touching = false;  // some weapon collider is touching some hitbox
             foreach (CloneBody body in bodies)
             {
                 if (body == null || body.HipsBone == null) continue;
@@ -122,14 +122,14 @@ namespace TimelineClones
                         Vector3 gap = q - p;
                         float d = gap.magnitude;
                         if (d > MaxReach) continue;
-                        if (d <= Reach) edge = true;
-                        if (!kill) continue;
+                        if (d <= Reach) touching = true;
+                        if (!canHit) continue;
                         Vector3 v = rb!.GetPointVelocity(p);
                         float speed = v.magnitude;
                         // fast enough, close enough for the distance travelled this frame, and not moving away
                         if (speed < MinSpeed || d > Mathf.Max(Reach, Mathf.Min(MaxReach, speed * Time.deltaTime * 1.2f))
                             || (d > 0.001f && Vector3.Dot(v, gap) < 0f)) continue;
-                        _lastRb = rbId;
+                        _lastRbId = rbId;
                         _lastHit = Time.time;
                         // Blood size scales with speed: 2.5 m/s gives 0.5, 8 m/s hits the 1.6 cap.
                         BloodFx.Hit(q, v, -v / speed, Mathf.Clamp(speed / 5f, 0.5f, 1.6f));
@@ -141,7 +141,7 @@ namespace TimelineClones
                     }
                 }
             }
-            return edge;
+            return touching;
         }
     }
 

@@ -297,15 +297,14 @@ namespace TimelineClones
                 var joint = live.Joint[i];
                 Rigidbody rb = live.Rb[i];
                 if (joint == null || rb == null) continue;
-                // Indices 3–6 are the arm parts named in BuildCurl, whatever the variable's name
-                // says.
-                bool spine = i >= 3 && i <= 6;
+                // Indices 3–6 are the arm parts named in BuildCurl.
+                bool arm = i >= 3 && i <= 6;
                 float m = rb.mass;
                 joint.slerpDrive = new JointDrive
                 {
-                    positionSpring = (spine ? 6f : 45f) * m * scale,
-                    positionDamper = (spine ? 1.5f : 8f) * m,
-                    maximumForce = (spine ? 30f : 60f) * m * scale
+                    positionSpring = (arm ? 6f : 45f) * m * scale,
+                    positionDamper = (arm ? 1.5f : 8f) * m,
+                    maximumForce = (arm ? 30f : 60f) * m * scale
                 };
             }
         }
@@ -451,11 +450,11 @@ namespace TimelineClones
             Vector3 acceleration = Vector3.ClampMagnitude((wound - at) * HandPull - relative * HandDamping, HandMaxAcceleration) * power;
             // A non-finite result is dropped rather than pushed into the physics.
             if (!Wiggles.Safe.Finite(acceleration)) return;
-            Vector3 impulse = acceleration * arm.mass;
-            arm.AddForceAtPosition(impulse, at);
+            Vector3 force = acceleration * arm.mass;
+            arm.AddForceAtPosition(force, at);
             // The equal and opposite push at the wound cancels the net force, so the body curls
             // around the wound instead of drifting.
-            woundRb.AddForceAtPosition(-impulse, wound);
+            woundRb.AddForceAtPosition(-force, wound);
         }
     }
 }

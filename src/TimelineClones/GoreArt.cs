@@ -391,19 +391,19 @@ internal static class GoreArt
             m.Add(cx + cos * radius, cy + sin * radius, len, mouthU, mouthV);
             m.Add(cx + cos * radius * 0.72f, cy + sin * radius * 0.72f, len * 0.2f, sheetU, sheetV);
         }
-        var u = m.Add(cx, cy, 0f, sheetU, sheetV);
+        var centre = m.Add(cx, cy, 0f, sheetU, sheetV);
 
         for (var i = 0; i < around; i++)
         {
             var a = start + i * 3;
             var b = start + (i + 1) % around * 3;
             // Each step builds the outer lip, then the inner wall, then a fan triangle to the
-            // centre point u.
+            // centre point.
             m.Quad(a + 1, a, b, b + 1);
             m.Quad(a + 2, a + 1, b + 1, b + 2);
             m.T.Add(a + 2);
             m.T.Add(b + 2);
-            m.T.Add(u);
+            m.T.Add(centre);
         }
     }
 }

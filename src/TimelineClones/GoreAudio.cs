@@ -197,10 +197,10 @@ internal static class GoreAudio
                 int ramp = Math.Max(1, Math.Min(rate / 50, part.Length / 4));
                 for (int i = 0; i < part.Length; i++)
                 {
-                    int at2 = offset + (from + i) * 2;
+                    int byteAt = offset + (from + i) * 2;
                     // Assembles a little-endian signed 16-bit sample and scales it to the range
                     // −1..1.
-                    float sample = (short)(bytes[at2] | bytes[at2 + 1] << 8) / 32768f;
+                    float sample = (short)(bytes[byteAt] | bytes[byteAt + 1] << 8) / 32768f;
                     if (i < ramp) sample *= i / (float)ramp;
                     else if (i >= part.Length - ramp) sample *= (part.Length - 1 - i) / (float)ramp;
                     part[i] = sample;
@@ -332,7 +332,7 @@ internal static class GoreAudio
     {
         float lowpass = 0f, slow = 0f, grit = 0f, gritAt = 0f;
         // Grit falls to 1/e after 128 samples, which is 4 ms at this rate.
-        float setBack = MathF.Exp(-0.0078125f); // grit decay per sample
+        float gritDecay = MathF.Exp(-0.0078125f); // grit decay per sample
         int start = (int)(at * Rate), count = (int)(len * Rate);
         for (int i = 0; i < count && start + i < s.Length; i++)
         {
@@ -344,7 +344,7 @@ internal static class GoreAudio
                 // random 0.5–1.5.
                 gritAt = t + Lerp(0.016f, 0.004f, fraction) * (0.5f + Next(r));
             }
-            grit *= setBack;
+            grit *= gritDecay;
             lowpass += ((Next(r) * 2 - 1) - lowpass) * Lerp(0.2f, 0.55f, fraction);
             slow += (lowpass - slow) * 0.05f;
             // The envelope sin(π·fraction^0.7) is silent at both ends and peaks at about 37% of
@@ -504,9 +504,9 @@ internal static class GoreAudio
     {
         // Each delay is the length of one feedback echo ring; the four different lengths keep
         // their repeats from lining up.
-        int[] delayed = { 812, 864, 929, 986 };
+        int[] delays = { 812, 864, 929, 986 };
         var wet = new float[s.Length];
-        foreach (int length in delayed)
+        foreach (int length in delays)
         {
             var echo = new float[length];
             float damped = 0f;

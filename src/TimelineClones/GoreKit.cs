@@ -107,8 +107,8 @@ namespace TimelineClones
             // the joint's scale and pose.
             root.localScale = Vector3.one * Collapsed;
             // and what is left has a capped end
-            Vector3 ed = root.position - outward * (back * 0.55f);
-            c.Stump = Cap(part, ed, outward, front, r, layer);
+            Vector3 stumpAt = root.position - outward * (back * 0.55f);
+            c.Stump = Cap(part, stumpAt, outward, front, r, layer);
             if (root.parent != null) c.Stump.transform.SetParent(root.parent, true);
             _all.Add(c);
             if (piece) GoreAudio.Cut(root.position, part);
@@ -119,7 +119,7 @@ namespace TimelineClones
                 // The body's jet rides on the stump, which sits on the parent bone since the joint
                 // itself is collapsed, so it stops when the limb is put back; it is stronger and
                 // lasts longer than the piece's.
-                if (root.parent != null) AddSpurt(c.Stump.transform, ed, outward, 1f, BodyBleedSeconds);
+                if (root.parent != null) AddSpurt(c.Stump.transform, stumpAt, outward, 1f, BodyBleedSeconds);
                 if (gib != null) AddSpurt(gib.Root, wound, woundOut, 0.4f, PieceBleedSeconds);
             }
             return c;
@@ -414,10 +414,10 @@ namespace TimelineClones
             for (int i = 0; i < root.childCount; i++) CopyBones(root.GetChild(i), bones, copies);
 
             // For bones the copy does not have: they are collapsed just past the wound.
-            float along2 = part == Head ? back * 0.5f : back;
+            float restDepth = part == Head ? back * 0.5f : back;
             var drift = new GameObject("Rest").transform;
             drift.SetParent(go.transform, false);
-            drift.position = root.position + along * along2;
+            drift.position = root.position + along * restDepth;
             // Skin weights on bones outside the copy fold to one point just past the wound, rather
             // than stretching back to where the body was.
             drift.localScale = Vector3.one * Collapsed;
@@ -448,7 +448,7 @@ namespace TimelineClones
             }
 
             // the stump the rest of the body has, so the wound is closed rather than see-through.
-            wound = root.position + along * (along2 * 0.55f);
+            wound = root.position + along * (restDepth * 0.55f);
             woundOut = -along;
             Cap(part, wound, woundOut, front, r, layer).transform.SetParent(go.transform, true);
 

@@ -206,8 +206,8 @@ namespace TimelineClones
             _events.Clear();
             int count = s.ReadInt32();
             // A negative count means each sample carries a bend quaternion.
-            bool first = count < 0;
-            if (first) count = -count;
+            bool withBend = count < 0;
+            if (withBend) count = -count;
             for (int i = 0; i < count; i++)
             {
                 Evt e = new() { Time = s.ReadSingle(), Rig = s.ReadUInt16(), Part = s.ReadByte(), Velocity = s.ReadVector3() };
@@ -216,7 +216,7 @@ namespace TimelineClones
                 {
                     e.T.Add(s.ReadSingle()); e.P.Add(s.ReadVector3()); e.R.Add(s.ReadQuaternion());
                     // Recordings without a bend get identity.
-                    e.Bend.Add(first ? s.ReadQuaternion() : Quaternion.identity);
+                    e.Bend.Add(withBend ? s.ReadQuaternion() : Quaternion.identity);
                 }
                 _events.Add(e);
             }

@@ -81,8 +81,8 @@ internal static class RagdollDrag
         Controls.Sample();
         // Left is processed before right, so if both grips hit the same frame, the left hand's
         // grab is the one that could use the last free MaxLive slot.
-        Hand(_left, Player.LeftHand, Controls.Left, bodies);
-        Hand(_right, Player.RightHand, Controls.Right, bodies);
+        UpdateHand(_left, Player.LeftHand, Controls.Left, bodies);
+        UpdateHand(_right, Player.RightHand, Controls.Right, bodies);
 
         _dead.Clear();
         // Dead ids are collected first and removed afterwards, because Remove changes LiveById and
@@ -95,7 +95,7 @@ internal static class RagdollDrag
         foreach (var d in _dead) Remove(d);
     }
 
-    private static void Hand(Grab g, Hand hand, Controls.HandState input, IEnumerable<CloneBody> bodies)
+    private static void UpdateHand(Grab g, Hand hand, Controls.HandState input, IEnumerable<CloneBody> bodies)
     {
         if (hand == null) return;
         // Analog, per hand, so each hand sees its own press edge.
@@ -185,7 +185,7 @@ internal static class RagdollDrag
         Attach(g, hand, palm, piece, palm);
     }
 
-    private static void Attach(Grab g, Hand hand, Vector3 palm, Rigidbody target, Vector3 bestPoint)
+    private static void Attach(Grab g, Hand hand, Vector3 palm, Rigidbody target, Vector3 grabPoint)
     {
         Rigidbody hrb = hand.rb;
         if (target == null || hrb == null) return;
@@ -195,7 +195,7 @@ internal static class RagdollDrag
         j.autoConfigureConnectedAnchor = false;
         j.anchor = hrb.transform.InverseTransformPoint(palm);
         j.connectedBody = target;
-        j.connectedAnchor = target.transform.InverseTransformPoint(bestPoint);
+        j.connectedAnchor = target.transform.InverseTransformPoint(grabPoint);
         // Position is locked and rotation left free, so the held part hangs and swings from the
         // grip point.
         j.xMotion = j.yMotion = j.zMotion = ConfigurableJointMotion.Locked;
@@ -525,9 +525,9 @@ internal static class RagdollDrag
         g.Strain = 0;
         if (to == null) { Object.Destroy(g.Joint); g.Joint = null; return; }
         // Re-aim at the same world point on the new body rather than letting go.
-        Vector3 localOnOld = from.transform.TransformPoint(g.Joint.connectedAnchor);
+        Vector3 worldPoint = from.transform.TransformPoint(g.Joint.connectedAnchor);
         g.Joint.connectedBody = to;
-        g.Joint.connectedAnchor = to.transform.InverseTransformPoint(localOnOld);
+        g.Joint.connectedAnchor = to.transform.InverseTransformPoint(worldPoint);
     }
 
     // Held part pulled past its limit, sustained.
@@ -743,7 +743,7 @@ internal static class RagdollDrag
     ///  is higher.</summary>
     internal static float StiffnessOf(Part part)
     {
-        float part2 = part switch
+        float partSlider = part switch
         {
             Part.Head => ClonesMod.StiffHead.Value,
             Part.Spine => ClonesMod.StiffSpine.Value,
@@ -752,7 +752,7 @@ internal static class RagdollDrag
             Part.LeftLeg => ClonesMod.StiffLeftLeg.Value,
             _ => ClonesMod.StiffRightLeg.Value,
         };
-        return Mathf.Clamp01(Mathf.Max(part2, ClonesMod.StiffWhole.Value) / 100f);
+        return Mathf.Clamp01(Mathf.Max(partSlider, ClonesMod.StiffWhole.Value) / 100f);
     }
 
     /// <summary>Apply the current per-part strength to every joint of one live ragdoll.</summary>

@@ -373,13 +373,13 @@ namespace TimelineClones
             {
                 var id = stream.ReadUInt16();
                 var tr = new Track();
-                var py = stream.ReadInt32();
+                var count = stream.ReadInt32();
                 // A non-negative count marks the older layout, which has no DeadAt field. Those
                 // tracks get DeadAt at their first sample, so their body counts as dead in replay
                 // from where the drag starts.
-                var legacy = py >= 0;
-                if (!legacy) { py = -py - 1; tr.DeadAt = stream.ReadSingle(); }
-                for (var i = 0; i < py; i++)
+                var legacy = count >= 0;
+                if (!legacy) { count = -count - 1; tr.DeadAt = stream.ReadSingle(); }
+                for (var i = 0; i < count; i++)
                 {
                     tr.Times.Add(stream.ReadSingle());
                     tr.HipPos.Add(stream.ReadVector3());

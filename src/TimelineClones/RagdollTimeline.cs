@@ -313,8 +313,8 @@ public class RagdollRecorder : ObjectRecorder
             Track tr = new();
             int rawCount = s.ReadInt32();
             // A non-negative count comes from a stream without a death time.
-            bool hasDead = rawCount >= 0;
-            if (!hasDead)
+            bool legacy = rawCount >= 0;
+            if (!legacy)
             {
                 rawCount = -rawCount - 1;
                 tr.DeadAt = s.ReadSingle();
@@ -326,7 +326,7 @@ public class RagdollRecorder : ObjectRecorder
                 for (int k = 0; k < B; k++) tr.Rots.Add(s.ReadQuaternion());
             }
             // Such tracks are treated as dead from their first sample. Empty ones keep -1.
-            if (hasDead && tr.Times.Count > 0) tr.DeadAt = tr.Times[0];
+            if (legacy && tr.Times.Count > 0) tr.DeadAt = tr.Times[0];
             _tracks[id] = tr;
         }
     }

@@ -28,7 +28,7 @@ namespace TimelineClones
         /// <summary>
         /// Side length of every generated wound texture, so each has 64 × 64 = 4096 texels.
         /// </summary>
-        private const int Tex = 64;
+        private const int TexSize = 64;
 
         /// <summary>
         /// Decals in placement order; entries may already be destroyed along with their bone, so
@@ -248,11 +248,11 @@ namespace TimelineClones
         private static Texture2D Paint(Shade shade)
         {
             // Row-major, one row per y.
-            var pixels = new Color32[Tex * Tex];
-            for (int y = 0; y < Tex; y++)
-                for (int x = 0; x < Tex; x++)
-                    pixels[y * Tex + x] = shade((x + 0.5f) / Tex * 2f - 1f, (y + 0.5f) / Tex * 2f - 1f);
-            var tex = new Texture2D(Tex, Tex, TextureFormat.RGBA32, true)
+            var pixels = new Color32[TexSize * TexSize];
+            for (int y = 0; y < TexSize; y++)
+                for (int x = 0; x < TexSize; x++)
+                    pixels[y * TexSize + x] = shade((x + 0.5f) / TexSize * 2f - 1f, (y + 0.5f) / TexSize * 2f - 1f);
+            var tex = new Texture2D(TexSize, TexSize, TextureFormat.RGBA32, true)
             { wrapMode = TextureWrapMode.Clamp, hideFlags = HideFlags.DontUnloadUnusedAsset };
             tex.SetPixels32(new Il2CppStructArray<Color32>(pixels));
             // Builds mipmaps and then drops the CPU-side copy, so the pixels can no longer be read

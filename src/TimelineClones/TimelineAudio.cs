@@ -61,7 +61,7 @@ namespace TimelineClones
         private static IEnumerable<CodeInstruction> VoiceCode(IEnumerable<CodeInstruction> code)
         {
             var instructions = new List<CodeInstruction>(code);
-            int patched = 0;
+            int found = 0;
             CodeInstruction limit = null;
             foreach (var instr in instructions)
             {
@@ -70,12 +70,12 @@ namespace TimelineClones
                 // exact equality.
                 if (!(instr.operand is double v) || System.Math.Abs(v - 0.1) > 1e-6) continue;
                 limit = instr;
-                patched++;
+                found++;
             }
             // Exactly one match counts as the expected code, and only then is it widened.
-            if (patched == 1) limit.operand = (double)JumpWhenOff;
-            ClonesMod.Log.Msg(patched == 1 ? "Timeline voices: jump limit widened" :
-                $"Timeline voices: unexpected code ({patched} limits found), left as is");
+            if (found == 1) limit.operand = (double)JumpWhenOff;
+            ClonesMod.Log.Msg(found == 1 ? "Timeline voices: jump limit widened" :
+                $"Timeline voices: unexpected code ({found} limits found), left as is");
             return instructions;
         }
 
@@ -110,9 +110,9 @@ namespace TimelineClones
                 // A pitch away from the time scale means a nudge is already running. Nudging then
                 // stops only below 0.02s of drift, but starts only above 0.06s, so it does not
                 // flicker near one threshold.
-                bool standby = Mathf.Abs(source.pitch - timeScale) > 0.005f;
+                bool nudging = Mathf.Abs(source.pitch - timeScale) > 0.005f;
                 float target = timeScale;
-                if (Mathf.Abs(diff) > (standby ? NudgeUntil : NudgeFrom))
+                if (Mathf.Abs(diff) > (nudging ? NudgeUntil : NudgeFrom))
                 {
                     // A positive diff means the voice is ahead, so it is slowed. At time scale 1,
                     // 0.1s ahead gives pitch 0.97. Drift past 0.35s is left to the jump.

@@ -421,9 +421,9 @@ internal static class BrokenBones
         }
         for (int i = 0; i < 6; i++)
         {
-            float a = i * MathF.PI * 2f / 6f, j = 0.62f + 0.15f * (float)rnd.NextDouble();
+            float a = i * MathF.PI * 2f / 6f, radius = 0.62f + 0.15f * (float)rnd.NextDouble();
             // Vertices 6-11: the middle ring at z 0.45, radius 0.62 to 0.77.
-            v.Add(new Vector3(MathF.Cos(a) * j, MathF.Sin(a) * j, 0.45f)); cols.Add(skin);
+            v.Add(new Vector3(MathF.Cos(a) * radius, MathF.Sin(a) * radius, 0.45f)); cols.Add(skin);
         }
         // Vertices 12-14: three uneven tip points, up to z 1, where localScale's long Z stretches
         // it.
@@ -499,7 +499,7 @@ internal static class CloneBreak
     const float SnapReach = 0.15f;      // of a metre
     const float SnapDegrees = 55f;
     const float SnapWindow = 0.2f;
-    const float StillHolding = 0.3f;
+    const float HoldReach = 0.3f;
 
     internal static BonePart Chosen
     {
@@ -550,13 +550,13 @@ internal static class CloneBreak
 
         ClonesMod.CollectBodies(_tmp);
         CloneBody best = null;
-        float bd = float.MaxValue;
+        float bestD = float.MaxValue;
         foreach (var b in _tmp)
         {
             if (b.HipsBone == null) continue;
             // Distance is measured from the hips, squared, since only the order matters.
             float d = (b.HipsBone.position - head.position).sqrMagnitude;
-            if (d < bd) { bd = d; best = b; }
+            if (d < bestD) { bestD = d; best = b; }
         }
         if (best == null || best.Anim == null) return;
 
@@ -672,8 +672,8 @@ internal static class CloneBreak
         s.WasPressed = pressed;
 
         if (!s.Holding || grip < 0.35f || s.Body == null || s.Body.Anim == null
-            || !Limb(s.Body.Anim, s.Part, out var lo, out var lo2)
-            || (Closest(palm, lo, lo2) - palm).magnitude > StillHolding)
+            || !Limb(s.Body.Anim, s.Part, out var boneStart, out var boneEnd)
+            || (Closest(palm, boneStart, boneEnd) - palm).magnitude > HoldReach)
         {
             s.Holding = false;
             return;
