@@ -165,7 +165,7 @@ internal static class BloodFx
         // The chance of a floor spot is 30% at pressure 0 and rises to 50% at pressure 1.
         if (Random.value > 0.3f + pressure * 0.2f)
         {
-            return; // floor spots most beats, not all
+            return; // floor spots some beats, not all
         }
 
         // The drop falls somewhere near where the stream is going.

@@ -3,7 +3,7 @@
  */
 namespace TimelineClones
 {
-    /// <summary>Which clone bone a wound landed on.</summary>
+    /// <summary>Which limb the Broken Bones menu breaks.</summary>
     public enum BonePart
     {
         LeftArm,

@@ -97,7 +97,7 @@ namespace TimelineClones
 
         private static void TickAnchors()
         {
-            // Never in a playback, or after the head has gone back.
+            // Only in a playback, and never after the head has gone back.
             float head = WorldPlayer.playHead;
             // Only a drop of more than 0.05 counts as a rewind, so small jitter doesn't clear
             // anything. For example, 10.00 to 9.97 is not a rewind, but 10.00 to 9.90 is.
@@ -500,7 +500,7 @@ namespace TimelineClones
             if (_parts == null || _parts.Length != n || _times.Count == 0) return;
 
             // While the player is in it, it stops being a replay: this is a car, and it's theirs now.
-            // Releasing the rigidbodies rather than staying as they are is what the description promises, and simply not writing the poses again would leave them kinematic where they stood, so the player would be sitting in a dead car.
+            // The rigidbodies are released rather than left as they are: simply not writing the poses again would leave them kinematic where they stood, so the player would be sitting in a dead car.
             if (PlayerIsIn()) { Release(); return; }
 
             // The rigidbodies are taken once per playback, before the first pose is written.

@@ -4,8 +4,8 @@
  * spawns blood and deals damage. Tick runs every step, turns clone hands that reach a limb into
  * Hold records, and from there pulls the pelvis, rips a limb or, when throwing is on, ragdolls the
  * player onto a jointed anchor that Carry moves and Drop releases. Both paths share the cached
- * bone arrays, which Remember refreshes whenever the avatar's animator changes. StandUp ends a
- * carry once the body settles.
+ * bone arrays, which Remember refreshes whenever the avatar's animator changes. StandUp gets the
+ * player back up once the body settles after a carry.
  */
 using System;
 using System.Collections.Generic;

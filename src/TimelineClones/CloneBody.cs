@@ -156,7 +156,7 @@ internal class CloneBody
         _fleshSearched = false; // find it again on this map, even if the last one had none
         _vehicleCache.Clear();
         _stuckBlades.Clear();
-        // The blade cache is not cleared here; it trims itself once it passes 256 entries.
+        // The blade cache is not cleared here; it clears itself once it passes 256 entries.
         _piercing.Clear(); // leaving a map while impaled left the list holding dead bodies
     }
 
@@ -438,7 +438,7 @@ internal class CloneBody
             if (c == null || c.isTrigger) continue;
             // The id set is per body, so this skips colliders already listed for this body, not
             // for others.
-            if (!_carColIds.Add(c.GetInstanceID())) continue; // seen on an earlier body
+            if (!_carColIds.Add(c.GetInstanceID())) continue; // already listed for this body
             _carCols.Add(c);
         }
         // A limp body is collapsing onto whatever is there, so it keeps the car solid; a standing

@@ -146,7 +146,7 @@ internal static class CloneDamage
                 float dist = Vector3.Distance(target, at);
                 if (dist >= radius) continue;
 
-                // The full round at the centre of the blast, fading out at the edge.
+                // The full round at the centre of the blast, falling to a quarter at the edge.
                 float dmg = HeadDamage * centerFraction * Mathf.Lerp(1f, 0.25f, dist / radius);
                 // Half a metre of lift throws clones up and away. The push goes from 60 at the
                 // centre down to 15 at the edge.

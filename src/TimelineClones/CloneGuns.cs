@@ -540,7 +540,7 @@ internal static class CloneGuns
     }
 
     // Moves the thing down towards whatever is under it, speeding up as it
-    // falls, unless it is rising or physics is already carrying it down.
+    // falls, unless it has just moved down or physics is already carrying it down.
     private static void Settle(GameObject obj, List<Rigidbody> rbs, ref float speed, ref float lastY, float dt)
     {
         Rigidbody any = null;

@@ -26,7 +26,7 @@ namespace TimelineClones
         /// </summary>
         private const int MaxAtOnce = 6;
 
-        // Pelvis, the spine and both upper legs take the rolling torque.
+        // Pelvis, chest, head and both upper legs take the rolling torque.
         private static readonly int[] Rolling = { 0, 1, 2, 7, 9 };
         /// <summary>
         /// Seconds after death before the thrash begins. Also the shortest silent gap between
@@ -211,7 +211,7 @@ namespace TimelineClones
         private static void BuildCurl(Writhe w)
         {
             RagdollDrag.Live live = w.Live;
-            // Body axes come from the rest pose. Up runs pelvis to spine0, and across runs left to
+            // Body axes come from the rest pose. Up runs pelvis to chest, and across runs left to
             // right upper leg, flattened onto the plane across up.
             Vector3 up = (live.RestPos[1] - live.RestPos[0]).normalized;
             Vector3 across = Vector3.ProjectOnPlane(live.RestPos[9] - live.RestPos[7], up);
@@ -222,8 +222,8 @@ namespace TimelineClones
             Vector3 fwd = Vector3.Cross(across, up).normalized;
 
             Vector3[] desired = new Vector3[live.T.Length];
-            desired[1] = Toward(up, fwd, 40f);      // spine0 leans onto the belly a little as well as up
-            desired[2] = Toward(up, fwd, 70f);      // spine1 across it
+            desired[1] = Toward(up, fwd, 40f);      // chest leans onto the belly a little as well as up
+            desired[2] = Toward(up, fwd, 70f);      // head further across it
             desired[3] = -up * 0.5f + fwd * 0.8f + across * 0.3f;       // UpperArm_L : down and across toward the belly
             desired[4] = up * 0.6f + fwd * 0.2f + across * 0.7f;        // forearm_L
             desired[5] = -up * 0.5f + fwd * 0.8f - across * 0.3f;       // UpperArm_R
@@ -387,7 +387,7 @@ namespace TimelineClones
             if (Time.time >= w.NextGroan)
             {
                 Transform head = live.T[2] != null ? live.T[2] : live.T[1];
-                // Groans come from the upper spine, or from spine0 if it is missing, and drop in
+                // Groans come from the head, or from the chest if it is missing, and drop in
                 // pitch by up to 7% as the fade goes on.
                 w.Voice = GoreAudio.Groan(head, w.Pitch * Mathf.Lerp(0.93f, 1f, fade));
                 // The next groan waits for the clip to finish at its playback speed, with pitch

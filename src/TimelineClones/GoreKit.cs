@@ -551,8 +551,8 @@ namespace TimelineClones
             c.direction = 2;
             c.radius = radius;
             // With direction 2 the capsule runs along local z. Height is length plus one radius
-            // and the centre is at half length, so it starts at a and reaches half a radius past
-            // b.
+            // and the centre is at half length, so it reaches half a radius past both a
+            // and b.
             c.height = d.magnitude + radius;
             c.center = new Vector3(0, 0, d.magnitude * 0.5f);
             return c;

@@ -241,7 +241,7 @@ internal static class BrokenBones
         j.enablePreprocessing = false;
         j.enableCollision = false;
 
-        // A random kick of 6 m/s angular velocity sets the piece swinging at once.
+        // A random kick of 6 rad/s angular velocity sets the piece swinging at once.
         gib.Rb.AddTorque(UnityEngine.Random.onUnitSphere * 6f, ForceMode.VelocityChange);
     }
 
@@ -514,7 +514,7 @@ internal static class CloneBreak
     /// </summary>
     static readonly List<CloneBody> _tmp = new();
 
-    /// <summary>Asked from <see cref="CloneBody.Damage"/>. The breaking itself is deferred to
+    /// <summary>Asked from <see cref="CloneBody.OnCollision"/>. The breaking itself is deferred to
     /// <see cref="Tick"/>.</summary>
     internal static void OnImpact(CloneBody body, CloneHitbox box, float speed, Vector3 at)
     {
