@@ -208,7 +208,6 @@ internal static class Patches
         if (code == IntPtr.Zero) return false;
 
         for (int i = 0; i < 3; i++)    // the first instructions are enough to recognize the cases that matter
-
         {
             uint w = (uint)Marshal.ReadInt32(code, i * 4);
             // Only the first three words are read, so a method that jumps or returns in them
